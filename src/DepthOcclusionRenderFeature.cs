@@ -161,3 +161,61 @@ namespace LORRIVEX
         static readonly int s_DebugDepthMax = Shader.PropertyToID("_HFM_DebugDepthMax");
     }
 }
+
+namespace LORRIVEX
+{
+    /// <summary>
+    /// Renderer feature that builds a downscaled, dilated copy of the camera depth each frame
+    /// (<see cref="DepthOcclusionPass"/>) for the GPU occlusion culling of instanced meshes, and publishes
+    /// the texture of the camera being rendered through <see cref="SetCurrent"/>.
+    /// </summary>
+    public class DepthOcclusionRenderFeature : ScriptableRendererFeature
+    {
+        [System.Serializable]
+        public class Settings
+        {
+            public RenderPassEvent renderPassEvent = RenderPassEvent.AfterRenderingOpaques;
+            public ComputeShader depthOcclusionCompute;
+            [Range(1f, 100f)] public float depthDownscalePercent = 25f;
+            public bool debugDepth;
+        }
+
+        [SerializeField] private Settings settings = new Settings();
+        [SerializeField] private Material debugDepthMaterial;
+
+        private DepthOcclusionPass pass;
+
+        public static Camera CurrentCamera { get; private set; }
+        public static TextureHandle CurrentDepthTexture { get; private set; }
+        public static int CurrentWidth { get; private set; }
+        public static int CurrentHeight { get; private set; }
+        public static bool CurrentProjectionFlipped { get; private set; }
+
+        public override void Create()
+        {
+            pass = new DepthOcclusionPass(settings, debugDepthMaterial);
+        }
+
+        public override void AddRenderPasses(ScriptableRenderer renderer, ref RenderingData renderingData)
+        {
+            if (pass != null && settings.depthOcclusionCompute != null)
+                renderer.EnqueuePass(pass);
+        }
+
+        /// <summary>True when the camera renders into a texture whose y axis the graphics API flips.</summary>
+        public static bool IsProjectionFlipped(Camera camera, UniversalResourceData resourceData)
+        {
+            bool toBackBuffer = resourceData.isActiveTargetBackBuffer && camera.targetTexture == null;
+            return SystemInfo.graphicsUVStartsAtTop && !toBackBuffer;
+        }
+
+        public static void SetCurrent(Camera camera, TextureHandle depthTexture, int width, int height, bool projectionFlipped)
+        {
+            CurrentCamera = camera;
+            CurrentDepthTexture = depthTexture;
+            CurrentWidth = width;
+            CurrentHeight = height;
+            CurrentProjectionFlipped = projectionFlipped;
+        }
+    }
+}

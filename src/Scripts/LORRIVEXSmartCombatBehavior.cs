@@ -103,8 +103,8 @@ namespace LORRIVEX
             info.flowFieldRequest = World.navManager.CreateFloodPathRequest(
                 targetCell,
                 1,
-                materialsFilter: NavigationMaterialFilter.Ground,
-                onFinish: flowField =>
+                3,
+                onFlowFieldReady: flowField =>
                 {
                     if (flowField != null)
                         info.hasSuccessfulRefresh = true;

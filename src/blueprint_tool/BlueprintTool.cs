@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Collections;
-using Triplanar.Rendering;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.Rendering;
@@ -20,7 +19,7 @@ namespace LORRIVEX
         [SerializeField] private Color invalidBuildColor = Color.red;
         [SerializeField] private Color tooFarBuildColor = Color.yellow;
         [SerializeField] [Min(0)] private float buildShowDistance = 10f;
-        [SerializeField] private BuildPart.Rotation rotation = BuildPart.Rotation.Deg0;
+        [SerializeField] private BuildPart.Rotation rotation = BuildPart.Rotation.R_0;
         [SerializeField, Range(0f, 1f)] private float overlapVolumePercent = 0.5f;
         [SerializeField] private AudioGroup ghostPartPlacedAudioGroup = null;
         [SerializeField] private AudioGroup ghostPartRemovedAudioGroup = null;

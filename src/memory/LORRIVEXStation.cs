@@ -1,4 +1,5 @@
 using System;
+using static LORRIVEX.LORRIVEX;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -391,7 +392,7 @@ namespace LORRIVEX
             if (templateIndex >= 0)
             {
                 World.lorrivexAnimationManager.SetInstanceMotionSets(
-                    new[] { handle }, setMotionSet: 0, templateIndex, alsoAssignAsIdleAnimation: true);
+                    new[] { handle }, 0, templateIndex, true);
             }
         }
 

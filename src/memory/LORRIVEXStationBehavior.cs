@@ -34,9 +34,8 @@ namespace LORRIVEX
                 agents,
                 1,
                 station.Position,
-                minGoalRadius: NavManager.GetMinGoalRadius(agents?.Length ?? 1),
-                onArriveIcon: ScreenIcon.DELIVERING,
-                icon: null);
+                goalRadius: NavManager.GetMinGoalRadius(agents?.Length ?? 1),
+                screenIcon: ScreenIcon.DELIVERING);
 
             cmd.station = station;
             return cmd;

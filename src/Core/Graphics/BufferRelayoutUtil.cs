@@ -1,4 +1,5 @@
 using UnityEngine;
+using static LORRIVEX.LORRIVEX;
 using UnityEngine.Rendering;
 using System;
 using System.Collections.Generic;

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Faction = LORRIVEX.Code.Core.Faction;
+using Faction = LORRIVEX.Faction;
 using UnityEngine;
 using Unity.Collections;
 using Unity.Collections.LowLevel.Unsafe;

@@ -14,7 +14,7 @@ namespace LORRIVEX
             Camera listener = Camera.main;
             if (listener != null)
                 {
-                World.soundManager.PlayAudioGroupAt(listener.transform.position, audioGroup, isInterruptable: true);
+                World.soundManager.PlayAudioGroupAt(listener.transform.position, audioGroup, cameraSound: true);
                 }
             }
         }

@@ -357,7 +357,7 @@ namespace LORRIVEX
             if (_visuals.HoveredRigidId != null &&
                 RigidTransform.TryGetById(_visuals.HoveredRigidId.Value, out RigidTransform hoveredRigid) &&
                 hoveredRigid != null &&
-                hoveredRigid.CommandShape != RigidTransform.CommandShapeType.NONE)
+                hoveredRigid.CommandShape != LORRIVEXPickupBehavior.CommandShape.None)
                 {
                 CancelAttacksForExclusiveCommand();
                 BeginContinuousQueueSelection(hoveredRigid);

@@ -103,7 +103,7 @@ namespace LORRIVEX
                         : null;
                     if (candidateRigid != null &&
                         candidateRigid.transform != null &&
-                        candidateRigid.CommandShape != RigidTransform.CommandShapeType.NONE)
+                        candidateRigid.CommandShape != LORRIVEXPickupBehavior.CommandShape.None)
                         {
                         hoveredRigidId = hitInfo.rigidId.Value;
                         hoveredTransform = candidateRigid.transform;

@@ -1,4 +1,5 @@
 using System;
+using static LORRIVEX.LORRIVEX;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using Object = UnityEngine.Object;

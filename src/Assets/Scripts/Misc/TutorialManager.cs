@@ -407,7 +407,7 @@ namespace LORRIVEX
         private void OnPickupCommand(RigidTransform rigid)
         {
             if (rigid == null
-                || rigid.SelfMaterial != WorldMaterialKind.Wood
+                || rigid.SelfMaterial != ConstructionMaterial.LOG
                 || !IsCurrentTool(Tool.ToolEnum.AXE))
             {
                 return;
@@ -547,7 +547,7 @@ namespace LORRIVEX
             for (int index = 0; index < rigids.Count; index++)
             {
                 if (rigids[index] != null
-                    && rigids[index].SelfMaterial == WorldMaterialKind.Wood)
+                    && rigids[index].SelfMaterial == ConstructionMaterial.LOG)
                 {
                     return true;
                 }

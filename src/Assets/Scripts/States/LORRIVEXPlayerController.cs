@@ -876,7 +876,7 @@ namespace LORRIVEX
                 Vector3Int cell = Vector3Int.FloorToInt(instancePos);
                 if (debugNavFlowFieldRequest == null || debugNavFlowFieldRequest.isDisposed)
                 {
-                    debugNavFlowFieldRequest = World.navManager.CreateFloodPathRequest(cell, agentClass: 1, torsionalClearance: 2, targets: targets);
+                    debugNavFlowFieldRequest = World.navManager.CreateFloodPathRequest(cell, null, 2, initialTargets: targets);
                 }
                 else
                 {

@@ -101,7 +101,7 @@ namespace LORRIVEX
 
 			World.lorrivex.DeleteInstance(_event.LookTargetStableHandle);
 			World.lorrivexUtilities.ApplyHungerDelta(_event.SourceStableHandle, -15);
-			World.soundManager.PlayAudioGroupAt(_event.instancePosition, eatAudioGroup);
+			World.soundManager.PlayAudioGroupAt(_event.instancePosition, eatAudioGroup, false);
 			World.speechManager.PlaySpeech(_event.instancePosition, AudioGroupEnum.NOM, World.lorrivex.ResolveHandle(_event.SourceStableHandle));
 		}
 

@@ -446,8 +446,8 @@ namespace LORRIVEX
                 WorldSerializationSectionId,
                 this,
                 order: 100,
-                saveMethod: SaveWorldSerialization,
-                loadMethod: LoadWorldSerialization);
+                save: SaveWorldSerialization,
+                load: LoadWorldSerialization);
         }
 
         private System.Collections.IEnumerator SaveWorldSerialization(MemoryStream stream)

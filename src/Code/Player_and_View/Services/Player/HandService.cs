@@ -497,7 +497,7 @@ namespace LORRIVEX {
             }
 
             onLORRIVEXInstanceGrabbed?.Invoke(handle);
-            World.lorrivexSightBehavior?.SetLookTarget(new[] { handle }, Handle.Null);
+            World.lorrivexSightBehavior?.SetLookTarget(new[] { handle }, Handle.Null, null);
         }
 
         private void ApplyGrabState(RigidTransform rigid) {
@@ -658,7 +658,7 @@ namespace LORRIVEX {
                 _pendingGrabQuery.farLineEnd,
                 minGrabRayDistance,
                 selfHandle,
-                (candidate) => candidate.Faction > Faction.UNUSED_5,
+                (candidate) => candidate.Faction is Faction.PASSIVE or Faction.HOSTILE,
                 null,
                 out World.LORRIVEXInstanceRaycastCandidate attackCandidate,
                 out float attackDistance);
@@ -707,7 +707,7 @@ namespace LORRIVEX {
                 _attackCandidateQuery.farLineEnd,
                 minGrabRayDistance,
                 selfHandle,
-                (candidate) => candidate.Faction > Faction.UNUSED_5
+                (candidate) => candidate.Faction is Faction.PASSIVE or Faction.HOSTILE
                     && (excludedTargets == null || !excludedTargets.Contains(candidate.Handle))
                     && IsLORRIVEXCandidateVisible(candidate, _attackCandidateQuery.lineStart),
                 null,

@@ -1736,12 +1736,12 @@ namespace LORRIVEX
 
                 CommandVisuals.PrimaryOutlineKind kind =
                     worker.job != null
-                        ? CommandVisuals.PrimaryOutlineKind.Job
+                        ? CommandVisuals.PrimaryOutlineKind.Construction
                         : worker.dropoffAssignment ||
                           worker.queuedAssignment ||
                           worker.pickupCommand?.pickedUpScreenIcon ==
                               ScreenIcon.DELIVERING
-                            ? CommandVisuals.PrimaryOutlineKind.Queued
+                            ? CommandVisuals.PrimaryOutlineKind.Dropoff
                             : CommandVisuals.PrimaryOutlineKind.Primary;
                 _outlineScratch.Add(
                     new CommandVisuals.PrimaryOutlineEntry(

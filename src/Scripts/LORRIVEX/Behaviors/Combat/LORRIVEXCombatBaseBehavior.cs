@@ -1,4 +1,5 @@
 using System;
+using static LORRIVEX.LORRIVEX;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using Unity.Collections;
@@ -587,7 +588,7 @@ namespace LORRIVEX
                                 int sourcePhys = World.lorrivex.GetTemplateIndexFromHandle(sourceHandle);
                                 if (sourcePhys < 0) continue;
 
-                                AnimationEnum animEnum = evt.targetFaction <= Faction.PURPLE
+                                AnimationEnum animEnum = evt.targetFaction <= Faction.ITEM
                                     ? AnimationEnum.EAT
                                     : AnimationEnum.ATTACK;
                                 _pendingAttackAnimation.Add(new PendingAttackAnimation
