@@ -31,7 +31,6 @@ namespace LORRIVEX
         private sealed class GhostPlan
         {
             public GhostBuildPartManager.GhostBuildPart ghost;
-            public Vector3 position;
             public readonly Dictionary<ConstructionMaterial, int> remaining = new();
             public readonly List<Delivery> deliveries = new();
         }
@@ -76,12 +75,12 @@ namespace LORRIVEX
                 return false;
             }
 
-            Vector3 source = GetGhostPosition(ghost);
+            Vector3 source = ghost.position;
             _source = source;
             AddPlan(ghost);
             for (int i = 0; i < _knownGhosts.Count; i++)
             {
-                if (Vector3.Distance(GetGhostPosition(_knownGhosts[i]), source) <= _maxDistanceFromSource)
+                if (Vector3.Distance(_knownGhosts[i].position, source) <= _maxDistanceFromSource)
                 {
                     AddPlan(_knownGhosts[i]);
                 }
@@ -128,7 +127,6 @@ namespace LORRIVEX
         {
             _pickup.DetachAllJobs();
             Clear();
-            _knownGhosts.Clear();
         }
 
         private void Clear()
@@ -158,8 +156,8 @@ namespace LORRIVEX
                 return;
             }
 
-            var plan = new GhostPlan { ghost = ghost, position = GetGhostPosition(ghost) };
-            ConstructionRequirement[] requirements = GetRequirements(ghost);
+            var plan = new GhostPlan { ghost = ghost };
+            ConstructionRequirement[] requirements = ghost.buildPart != null ? ghost.buildPart.constructionRequirements : null;
             for (int i = 0; requirements != null && i < requirements.Length; i++)
             {
                 if (requirements[i] != null && requirements[i].amount > 0)
@@ -241,7 +239,7 @@ namespace LORRIVEX
                     int open = need.Value - CountDeliveries(plan, need.Key);
                     for (int n = 0; n < open; n++)
                     {
-                        RigidTransform rigid = FindClosestMaterial(need.Key, plan.position, activePickups, used);
+                        RigidTransform rigid = FindClosestMaterial(need.Key, plan.ghost.position, activePickups, used);
                         if (rigid == null)
                         {
                             break;
@@ -330,7 +328,7 @@ namespace LORRIVEX
                 job = new PickupJobHandle
                 {
                     CarryIcon = ScreenIcon.CONSTRUCTING,
-                    DropoffPosition = plan.position,
+                    DropoffPosition = plan.ghost.position,
                     DropoffGoalRadius = 2
                 }
             };
@@ -402,7 +400,7 @@ namespace LORRIVEX
         private void Build(GhostPlan plan)
         {
             _plans.Remove(plan);
-            // TODO(ghost api)
+            _ghostManager?.ConstructGhostBuildPart(plan.ghost);
             FinishIfIdle();
         }
 
