@@ -37,7 +37,7 @@ namespace UnityEngine
         private Span<byte> Target(int bufferStartIndex, int elementCount, int elementSize)
         {
             if (bytes == null) throw new ObjectDisposedException(GetType().Name);
-            long start = (long)bufferStartIndex * stride;
+            long start = (long)bufferStartIndex * elementSize; // like Unity: indices count elements of the data's type
             long len = (long)elementCount * elementSize;
             if (bufferStartIndex < 0 || elementCount < 0 || start + len > bytes.Length)
                 throw new ArgumentException($"Bad indices/count arguments (buffer start {bufferStartIndex}, count {elementCount}, buffer size {bytes.Length} bytes)");

@@ -1,0 +1,51 @@
+using System;
+using System.IO;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace LORRIVEX.Tests
+{
+    /// <summary>
+    /// Base of the tests that run the stand-in's player loop: a fresh persistent folder, and
+    /// every object destroyed and the loop reset afterwards.
+    /// </summary>
+    public abstract class EngineTest : IDisposable
+    {
+        protected readonly string dataPath = Path.Combine(Path.GetTempPath(), "lorrivex-tests", Guid.NewGuid().ToString("N"));
+
+        protected EngineTest()
+        {
+            EngineLoop.Reset();
+            Application.persistentDataPath = dataPath;
+        }
+
+        protected static void Frames(int count)
+        {
+            for (int i = 0; i < count; i++)
+            {
+                EngineLoop.RunFrame();
+            }
+        }
+
+        /// <summary>Runs frames until the condition holds; file work runs on other threads, so real time passes too.</summary>
+        protected static void UntilDone(Func<bool> done, int maxFrames = 2000)
+        {
+            for (int i = 0; i < maxFrames && !done(); i++)
+            {
+                EngineLoop.RunFrame();
+                System.Threading.Thread.Sleep(1);
+            }
+        }
+
+        public virtual void Dispose()
+        {
+            EngineLoop.Reset();
+            if (Directory.Exists(dataPath))
+            {
+                Directory.Delete(dataPath, true);
+            }
+        }
+    }
+}
