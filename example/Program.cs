@@ -3,7 +3,11 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using UnityEngine;
+using Object = UnityEngine.Object;
+using TMPro;
+using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
+using UnityEngine.UI;
 
 namespace LORRIVEX.Example
 {
@@ -36,14 +40,23 @@ namespace LORRIVEX.Example
             try
             {
                 Scene.Build();
+                LogEvents();
+                var clock = System.Diagnostics.Stopwatch.StartNew();
                 int last = events.Count > 0 ? LastKey(events) + FramesAfterScript : DefaultFrames;
                 for (int frame = 0; frame <= last; frame++)
                 {
                     if (events.TryGetValue(frame, out List<string[]> list))
                         foreach (string[] e in list) Apply(e);
+                    clock.Restart();
                     EngineLoop.RunFrame();
+                    // Frames keep to real time, as the player's do: background work (file writes) takes real time.
+                    int rest = (int)(EngineLoop.FrameDelta * 1000f - clock.ElapsedMilliseconds);
+                    if (rest > 0) System.Threading.Thread.Sleep(rest);
                 }
-                Debug.Log($"[Example] Ran {last + 1} frames; the player {(Scene.Player.IsPossessing ? "is" : "is not")} possessed.");
+                var counts = new List<string>();
+                foreach (LORRIVEXTemplateEntry entry in World.lorrivex.GetTemplateEntries())
+                    counts.Add(entry.template.name + " " + entry.count);
+                Debug.Log($"[Example] Ran {last + 1} frames. Player possessed: {Scene.Player.IsPossessing}, camera at {Scene.Camera.transform.position}, tool: {Scene.Player.CurrentTool?.GetType().Name}. Creatures: {string.Join(", ", counts)}.");
             }
             catch (Exception e)
             {
@@ -51,6 +64,35 @@ namespace LORRIVEX.Example
                 return 2;
             }
             return exceptions > 0 ? 1 : 0;
+        }
+
+        /// <summary>
+        /// Clicks the active UI button labelled <paramref name="label"/> (the nearest button to an active text with that label): the
+        /// stand-ins lay out and draw no UI, so a button cannot be found under a pointer position.
+        /// </summary>
+        static void Click(string label)
+        {
+            foreach (TMP_Text text in Object.FindObjectsByType<TMP_Text>(FindObjectsSortMode.InstanceID))
+            {
+                if (!string.Equals(text.text, label, StringComparison.OrdinalIgnoreCase)) continue;
+                for (Transform t = text.transform; t != null; t = t.parent)
+                {
+                    Button button = t.GetComponentInChildren<Button>();
+                    if (button == null) continue;
+                    button.OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
+                    return;
+                }
+            }
+            Debug.LogWarning("[Example] No active button labelled " + label);
+        }
+
+        /// <summary>Logs what the input did: tool changes, picked parts, planned parts, terrain edits.</summary>
+        static void LogEvents()
+        {
+            Scene.Player.onToolSelected += (from, to) => Debug.Log("[Example] Tool: " + (to != null ? to.GetType().Name : "none"));
+            World.buildPartUI.onBuildPartSelected += part => Debug.Log("[Example] Picked build part: " + part.displayName);
+            World.ghostBuildPartManager.onGhostCreated += ghost => Debug.Log($"[Example] Planned {ghost.buildPart.displayName} at {ghost.gridPos}, rotation {ghost.rotation}");
+            World.heightfield.OnHeightfieldPointModified += (point, raw) => Debug.Log($"[Example] Terrain corner {point} now at raw height {raw}");
         }
 
         static int LastKey(SortedDictionary<int, List<string[]>> events)
@@ -62,7 +104,7 @@ namespace LORRIVEX.Example
 
         static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
 
-        /// <summary>Applies one event: key down|up KEY, mouse down|up BUTTON, move X Y, look DX DY, scroll DY.</summary>
+        /// <summary>Applies one event: key down|up KEY, mouse down|up BUTTON, move X Y, look DX DY, scroll DY, click LABEL.</summary>
         static void Apply(string[] e)
         {
             switch (e[0])
@@ -72,6 +114,7 @@ namespace LORRIVEX.Example
                 case "move": Mouse.current.SetPosition(new Vector2(F(e[1]), F(e[2]))); break;
                 case "look": Mouse.current.AddDelta(new Vector2(F(e[1]), F(e[2]))); break;
                 case "scroll": Mouse.current.AddScroll(new Vector2(0f, F(e[1]))); break;
+                case "click": Click(string.Join(" ", e[1..])); break;
                 default: throw new FormatException("Unknown input event: " + string.Join(" ", e));
             }
         }

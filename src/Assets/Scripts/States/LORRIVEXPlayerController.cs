@@ -331,7 +331,8 @@ namespace LORRIVEX
 
         private void OnDisable()
         {
-            if (IsPossessing) Unpossess();
+            // Paused by a save or load: keep the possessed creature.
+            if (IsPossessing && !(World.worldSerializer != null && World.worldSerializer.IsBusy)) Unpossess();
             debugNavFlowFieldRequest?.Dispose();
             debugNavFlowFieldRequest = null;
 
