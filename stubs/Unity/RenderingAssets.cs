@@ -205,6 +205,7 @@ namespace UnityEngine
 
         public Color32[] GetPixels32()
         {
+            if (textureFormat == TextureFormat.RGBA32) return MemoryMarshal.Cast<byte, Color32>(pixels).ToArray();
             var colors = GetPixels();
             var result = new Color32[colors.Length];
             for (int i = 0; i < colors.Length; i++)
@@ -218,6 +219,11 @@ namespace UnityEngine
 
         public void SetPixels32(Color32[] colors)
         {
+            if (textureFormat == TextureFormat.RGBA32)
+            {
+                MemoryMarshal.AsBytes(colors.AsSpan(0, Math.Min(colors.Length, width * height))).CopyTo(pixels);
+                return;
+            }
             for (int i = 0; i < colors.Length && i < width * height; i++)
             {
                 Color32 c = colors[i];

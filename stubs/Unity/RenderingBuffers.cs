@@ -146,6 +146,7 @@ namespace UnityEngine
         public void SetVectorArray(string name, Vector4[] values) => SetVectorArray(Shader.PropertyToID(name), values);
         public void SetMatrix(int nameID, Matrix4x4 val) => values[nameID] = val;
         public void SetMatrix(string name, Matrix4x4 val) => SetMatrix(Shader.PropertyToID(name), val);
+        internal void SetBinding(int kernelIndex, int nameID, object value) => kernelValues[(kernelIndex, nameID)] = value;
 
         // Read back what was set (for hosts and tests): global values by id, per-kernel bindings by (kernel, id).
         public object GetValue(int nameID) => values.TryGetValue(nameID, out var v) ? v : null;

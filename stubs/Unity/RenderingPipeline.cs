@@ -1,8 +1,11 @@
 // Stand-in for the Unity render pipeline API (UnityEngine.Rendering CommandBuffer/RTHandle/GraphicsSettings,
-// URP's ScriptableRenderPass and frame data, the RenderGraph module, Blitter, GraphicsFormat): passes can be
-// declared and recorded, but no pipeline runs them and every command does nothing.
+// URP's ScriptableRenderPass and frame data, the RenderGraph module, Blitter, GraphicsFormat): after each frame every
+// active camera is rendered as URP would (renderer features of the current pipeline asset add passes, passes record
+// into a render graph, the graph runs their render functions). Command buffers run their compute commands on the GPU
+// stand-in at once (values kept, kernels not run, readbacks complete next frame); draws, blits and targets do nothing.
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using Unity.Collections;
 using UnityEngine.Experimental.Rendering;
 using UnityEngine.Rendering.RenderGraphModule;
@@ -27,6 +30,9 @@ namespace UnityEngine.Rendering
         public RenderTargetIdentifier(string name) : this(Shader.PropertyToID(name)) { }
         public RenderTargetIdentifier(Texture tex) { target = tex; nameID = 0; }
         internal RenderTargetIdentifier(object handle) { target = handle; nameID = 0; }
+
+        // What a compute shader binds for it: the texture or render graph handle, else the name.
+        internal object Binding => target ?? nameID;
 
         public static implicit operator RenderTargetIdentifier(int nameID) => new RenderTargetIdentifier(nameID);
         public static implicit operator RenderTargetIdentifier(string name) => new RenderTargetIdentifier(name);
@@ -58,35 +64,52 @@ namespace UnityEngine.Rendering
         public static RenderPipelineAsset currentRenderPipeline { get; set; }
     }
 
-    // Records nothing: no pipeline executes command buffers here.
+    // Compute commands act on the GPU stand-in as they are issued (the buffer is executed at once); draws do nothing.
     public class CommandBuffer : IDisposable
     {
         public string name { get; set; }
         public void Dispose() { }
 
-        public void SetComputeBufferParam(ComputeShader computeShader, int kernelIndex, int nameID, ComputeBuffer buffer) { }
-        public void SetComputeBufferParam(ComputeShader computeShader, int kernelIndex, string name, ComputeBuffer buffer) { }
-        public void SetComputeBufferParam(ComputeShader computeShader, int kernelIndex, int nameID, GraphicsBuffer buffer) { }
-        public void SetComputeBufferParam(ComputeShader computeShader, int kernelIndex, string name, GraphicsBuffer buffer) { }
-        public void SetComputeTextureParam(ComputeShader computeShader, int kernelIndex, int nameID, RenderTargetIdentifier rt) { }
-        public void SetComputeTextureParam(ComputeShader computeShader, int kernelIndex, string name, RenderTargetIdentifier rt) { }
-        public void SetComputeIntParam(ComputeShader computeShader, int nameID, int val) { }
-        public void SetComputeIntParam(ComputeShader computeShader, string name, int val) { }
-        public void SetComputeFloatParam(ComputeShader computeShader, int nameID, float val) { }
-        public void SetComputeFloatParam(ComputeShader computeShader, string name, float val) { }
-        public void SetComputeVectorParam(ComputeShader computeShader, int nameID, Vector4 val) { }
-        public void SetComputeVectorParam(ComputeShader computeShader, string name, Vector4 val) { }
-        public void SetComputeMatrixParam(ComputeShader computeShader, int nameID, Matrix4x4 val) { }
-        public void SetComputeMatrixParam(ComputeShader computeShader, string name, Matrix4x4 val) { }
-        public void DispatchCompute(ComputeShader computeShader, int kernelIndex, int threadGroupsX, int threadGroupsY, int threadGroupsZ) { }
+        public void SetComputeBufferParam(ComputeShader computeShader, int kernelIndex, int nameID, ComputeBuffer buffer) => computeShader.SetBuffer(kernelIndex, nameID, buffer);
+        public void SetComputeBufferParam(ComputeShader computeShader, int kernelIndex, string name, ComputeBuffer buffer) => computeShader.SetBuffer(kernelIndex, name, buffer);
+        public void SetComputeBufferParam(ComputeShader computeShader, int kernelIndex, int nameID, GraphicsBuffer buffer) => computeShader.SetBuffer(kernelIndex, nameID, buffer);
+        public void SetComputeBufferParam(ComputeShader computeShader, int kernelIndex, string name, GraphicsBuffer buffer) => computeShader.SetBuffer(kernelIndex, name, buffer);
+        public void SetComputeTextureParam(ComputeShader computeShader, int kernelIndex, int nameID, RenderTargetIdentifier rt) => computeShader.SetBinding(kernelIndex, nameID, rt.Binding);
+        public void SetComputeTextureParam(ComputeShader computeShader, int kernelIndex, string name, RenderTargetIdentifier rt) => SetComputeTextureParam(computeShader, kernelIndex, Shader.PropertyToID(name), rt);
+        public void SetComputeIntParam(ComputeShader computeShader, int nameID, int val) => computeShader.SetInt(nameID, val);
+        public void SetComputeIntParam(ComputeShader computeShader, string name, int val) => computeShader.SetInt(name, val);
+        public void SetComputeFloatParam(ComputeShader computeShader, int nameID, float val) => computeShader.SetFloat(nameID, val);
+        public void SetComputeFloatParam(ComputeShader computeShader, string name, float val) => computeShader.SetFloat(name, val);
+        public void SetComputeVectorParam(ComputeShader computeShader, int nameID, Vector4 val) => computeShader.SetVector(nameID, val);
+        public void SetComputeVectorParam(ComputeShader computeShader, string name, Vector4 val) => computeShader.SetVector(name, val);
+        public void SetComputeMatrixParam(ComputeShader computeShader, int nameID, Matrix4x4 val) => computeShader.SetMatrix(nameID, val);
+        public void SetComputeMatrixParam(ComputeShader computeShader, string name, Matrix4x4 val) => computeShader.SetMatrix(name, val);
+        public void DispatchCompute(ComputeShader computeShader, int kernelIndex, int threadGroupsX, int threadGroupsY, int threadGroupsZ)
+            => computeShader.Dispatch(kernelIndex, threadGroupsX, threadGroupsY, threadGroupsZ);
 
-        public void SetBufferCounterValue(ComputeBuffer buffer, uint counterValue) { }
-        public void SetBufferCounterValue(GraphicsBuffer buffer, uint counterValue) { }
-        public void CopyCounterValue(ComputeBuffer src, ComputeBuffer dst, uint dstOffsetBytes) { }
-        public void CopyCounterValue(GraphicsBuffer src, GraphicsBuffer dst, uint dstOffsetBytes) { }
+        public void SetBufferCounterValue(ComputeBuffer buffer, uint counterValue) => buffer.SetCounterValue(counterValue);
+        public void SetBufferCounterValue(GraphicsBuffer buffer, uint counterValue) => buffer.SetCounterValue(counterValue);
+        public void CopyCounterValue(ComputeBuffer src, ComputeBuffer dst, uint dstOffsetBytes) => ComputeBuffer.CopyCount(src, dst, (int)dstOffsetBytes);
+        public void CopyCounterValue(GraphicsBuffer src, GraphicsBuffer dst, uint dstOffsetBytes) => GraphicsBuffer.CopyCount(src, dst, (int)dstOffsetBytes);
 
-        public void RequestAsyncReadbackIntoNativeArray<T>(ref NativeArray<T> output, ComputeBuffer src, Action<AsyncGPUReadbackRequest> callback) where T : struct { }
-        public void RequestAsyncReadbackIntoNativeArray<T>(ref NativeArray<T> output, GraphicsBuffer src, Action<AsyncGPUReadbackRequest> callback) where T : struct { }
+        // Completes next frame like AsyncGPUReadback: the buffer's contents are copied into output, then callback runs.
+        public void RequestAsyncReadbackIntoNativeArray<T>(ref NativeArray<T> output, ComputeBuffer src, Action<AsyncGPUReadbackRequest> callback) where T : struct
+            => ReadbackInto(output, () => src.Snapshot(-1, 0), callback);
+        public void RequestAsyncReadbackIntoNativeArray<T>(ref NativeArray<T> output, GraphicsBuffer src, Action<AsyncGPUReadbackRequest> callback) where T : struct
+            => ReadbackInto(output, () => src.Snapshot(-1, 0), callback);
+
+        private static void ReadbackInto<T>(NativeArray<T> output, Func<byte[]> source, Action<AsyncGPUReadbackRequest> callback) where T : struct
+        {
+            AsyncGPUReadback.Enqueue(source, request =>
+            {
+                if (!request.hasError && output.IsCreated)
+                {
+                    NativeArray<T> data = request.GetData<T>();
+                    data.AsSpan().Slice(0, Math.Min(data.Length, output.Length)).CopyTo(output.AsSpan());
+                }
+                callback?.Invoke(request);
+            });
+        }
 
         public void DrawMeshInstancedProcedural(Mesh mesh, int submeshIndex, Material material, int shaderPass, int count, MaterialPropertyBlock properties = null) { }
         public void DrawProcedural(Matrix4x4 matrix, Material material, int shaderPass, MeshTopology topology, int vertexCount, int instanceCount = 1, MaterialPropertyBlock properties = null) { }
@@ -175,19 +198,26 @@ namespace UnityEngine.Rendering.RenderGraphModule
         void SetRenderFunc<PassData>(BaseRenderFunc<PassData, UnsafeGraphContext> renderFunc) where PassData : class, new();
     }
 
-    // Declares passes and resources; nothing executes them.
+    // Declares passes and texture handles; Execute runs the render functions of the passes in the order they were added.
     public class RenderGraph
     {
         private sealed class Builder : IUnsafeRenderGraphBuilder
         {
+            private readonly object passData;
+            internal Action<UnsafeGraphContext> render;
+
+            internal Builder(object passData) { this.passData = passData; }
+
             public void UseTexture(in TextureHandle input, AccessFlags flags = AccessFlags.Read) { }
             public void UseAllGlobalTextures(bool enable) { }
             public void AllowPassCulling(bool value) { }
             public void AllowGlobalStateModification(bool value) { }
-            public void SetRenderFunc<PassData>(BaseRenderFunc<PassData, UnsafeGraphContext> renderFunc) where PassData : class, new() { }
+            public void SetRenderFunc<PassData>(BaseRenderFunc<PassData, UnsafeGraphContext> renderFunc) where PassData : class, new()
+                => render = context => renderFunc((PassData)passData, context);
             public void Dispose() { }
         }
 
+        private readonly List<Builder> passes = new List<Builder>();
         private int nextHandle;
 
         public TextureHandle CreateTexture(in TextureDesc desc) => new TextureHandle(++nextHandle);
@@ -195,9 +225,18 @@ namespace UnityEngine.Rendering.RenderGraphModule
         public IUnsafeRenderGraphBuilder AddUnsafePass<PassData>(string passName, out PassData passData) where PassData : class, new()
         {
             passData = new PassData();
-            return new Builder();
+            var builder = new Builder(passData);
+            passes.Add(builder);
+            return builder;
         }
 
+        internal void Execute()
+        {
+            var context = new UnsafeGraphContext();
+            foreach (Builder pass in passes)
+                pass.render?.Invoke(context);
+            passes.Clear();
+        }
     }
 }
 
@@ -216,6 +255,9 @@ namespace UnityEngine.Rendering.Universal
     {
         [SerializeField] private float m_ShadowDistance = 50f;
         public float shadowDistance { get => m_ShadowDistance; set => m_ShadowDistance = value; }
+
+        // The renderer features every camera runs (in Unity they are listed by the renderer data asset).
+        public List<ScriptableRendererFeature> rendererFeatures = new List<ScriptableRendererFeature>();
     }
 
     public class UniversalCameraData
@@ -242,14 +284,75 @@ namespace UnityEngine.Rendering.Universal
 
     public abstract class ScriptableRenderer
     {
-        private readonly List<ScriptableRenderPass> queue = new List<ScriptableRenderPass>();
+        internal readonly List<ScriptableRenderPass> queue = new List<ScriptableRenderPass>();
         public void EnqueuePass(ScriptableRenderPass pass) => queue.Add(pass);
     }
 
     public abstract class ScriptableRendererFeature : ScriptableObject, IDisposable
     {
+        internal bool created;
+        public bool isActive { get; private set; } = true;
+        public void SetActive(bool active) => isActive = active;
         public abstract void Create();
         public abstract void AddRenderPasses(ScriptableRenderer renderer, ref RenderingData renderingData);
         public void Dispose() { }
+    }
+
+    // Renders every active, enabled camera after each frame with the features of the current pipeline asset.
+    internal static class UniversalRenderPipeline
+    {
+        private sealed class Renderer : ScriptableRenderer { }
+
+#pragma warning disable CA2255 // the stand-in hooks itself into the engine loop when it loads
+        [ModuleInitializer]
+#pragma warning restore CA2255
+        internal static void Hook()
+        {
+            EngineLoop.AfterFrame += RenderCameras;
+            EngineLoop.OnReset += () => GraphicsSettings.currentRenderPipeline = null;
+        }
+
+        internal static void RenderCameras()
+        {
+            if (!(GraphicsSettings.currentRenderPipeline is UniversalRenderPipelineAsset asset) || asset == null) return;
+            foreach (Camera camera in Object.FindObjectsByType<Camera>(FindObjectsSortMode.InstanceID))
+            {
+                if (!camera.isActiveAndEnabled) continue;
+                try { RenderCamera(asset, camera); }
+                catch (Exception e) { Debug.LogException(e); }
+            }
+        }
+
+        internal static void RenderCamera(UniversalRenderPipelineAsset asset, Camera camera)
+        {
+            var renderer = new Renderer();
+            var renderingData = new RenderingData();
+            foreach (ScriptableRendererFeature feature in asset.rendererFeatures)
+            {
+                if (feature == null || !feature.isActive) continue;
+                if (!feature.created)
+                {
+                    feature.Create();
+                    feature.created = true;
+                }
+                feature.AddRenderPasses(renderer, ref renderingData);
+            }
+            if (renderer.queue.Count == 0) return;
+            // Passes run ordered by their event, in enqueue order within one event.
+            var passes = new List<ScriptableRenderPass>(System.Linq.Enumerable.OrderBy(renderer.queue, p => p.renderPassEvent));
+
+            var graph = new RenderGraph();
+            using var frameData = new ContextContainer();
+            UniversalCameraData cameraData = frameData.Get<UniversalCameraData>();
+            cameraData.camera = camera;
+            cameraData.cameraTargetDescriptor = new RenderTextureDescriptor(camera.pixelWidth, camera.pixelHeight, RenderTextureFormat.Default, 24);
+            UniversalResourceData resourceData = frameData.Get<UniversalResourceData>();
+            resourceData.activeColorTexture = graph.CreateTexture(new TextureDesc(camera.pixelWidth, camera.pixelHeight) { name = "_CameraColorTarget" });
+            resourceData.activeDepthTexture = graph.CreateTexture(new TextureDesc(camera.pixelWidth, camera.pixelHeight) { name = "_CameraDepthTarget" });
+            resourceData.isActiveTargetBackBuffer = camera.targetTexture == null;
+            foreach (ScriptableRenderPass pass in passes)
+                pass.RecordRenderGraph(graph, frameData);
+            graph.Execute();
+        }
     }
 }
