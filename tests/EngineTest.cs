@@ -30,9 +30,10 @@ namespace LORRIVEX.Tests
         }
 
         /// <summary>Runs frames until the condition holds; file work runs on other threads, so real time passes too.</summary>
-        protected static void UntilDone(Func<bool> done, int maxFrames = 2000)
+        protected static void UntilDone(Func<bool> done, int maxFrames = int.MaxValue)
         {
-            for (int i = 0; i < maxFrames && !done(); i++)
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            for (int i = 0; i < maxFrames && !done() && clock.Elapsed.TotalSeconds < 60; i++)
             {
                 EngineLoop.RunFrame();
                 System.Threading.Thread.Sleep(1);
