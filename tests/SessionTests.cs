@@ -213,7 +213,7 @@ namespace LORRIVEX.Tests
             SessionPlay.Click(0);
             Assert.Equal("Still early in the day, sleep?", SessionPlay.PromptText);
             World.promptUI.Consent(true);
-            Assert.Equal("1 are not sleeping yet, continue?", SessionPlay.PromptText);
+            Assert.Equal("3 are not sleeping yet, continue?", SessionPlay.PromptText);
             World.promptUI.Consent(true);
             CanvasGroup fade = World.fadeUI.GetComponentInChildren<CanvasGroup>();
             Frames(40);
@@ -272,11 +272,12 @@ namespace LORRIVEX.Tests
 
             SessionPlay.Click(0);
             World.promptUI.Consent(true);
-            Handle[] awake = World.lorrivex.CreateInstances(new[] { Matrix4x4.Translate(new Vector3(3.5f, 1f, 3.5f)) }, World.lorrivex.GetTemplateIndex(Scene.PlayerTemplate), null);
+            int children = World.lorrivex.GetTemplateIndex(Scene.ChildTemplate);
+            World.lorrivex.CreateInstances(new[] { Matrix4x4.Translate(new Vector3(3.5f, 1f, 3.5f)) }, children, null);
             Frames(1);
-            Assert.Equal("2 are not sleeping yet, continue?", SessionPlay.PromptText);
+            Assert.Equal("4 are not sleeping yet, continue?", SessionPlay.PromptText);
 
-            World.lorrivex.DeleteInstances(new[] { awake[0], Scene.Player.PossessedHandle });
+            World.lorrivex.DeleteInstances(World.lorrivex.GetAllHandlesByTemplate(children));
             Frames(1);
             Assert.False(World.promptUI.IsShowing); // all asleep: the prompt answers itself
             Frames(40);

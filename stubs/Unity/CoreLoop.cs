@@ -186,6 +186,7 @@ namespace UnityEngine
             Time.timeScale = 1f;
             Time.fixedDeltaTime = 0.02f;
             FrameDelta = 1f / 60f;
+            Random.InitState(0);
             Application.ResetState();
             s_initDone = false;
             Raise(OnReset);

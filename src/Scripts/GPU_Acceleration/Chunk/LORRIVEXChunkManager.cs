@@ -486,6 +486,7 @@ namespace LORRIVEX
                     return;
                 }
 
+                World.lorrivexSightBehavior?.Add(handles);
                 var resultCount = Mathf.Min(handles != null ? handles.Length : 0, seeds.Count);
                 for (var index = 0; index < resultCount; index++)
                 {
@@ -695,6 +696,7 @@ namespace LORRIVEX
                         return;
                     }
 
+                    World.lorrivexSightBehavior?.Add(handles);
                     var resultCount = Mathf.Min(handles != null ? handles.Length : 0, templateRecords.Count);
                     var wasRestored = new bool[templateRecords.Count];
                     for (var index = 0; index < resultCount; index++)
