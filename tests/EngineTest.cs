@@ -40,6 +40,23 @@ namespace LORRIVEX.Tests
             }
         }
 
+        /// <summary>The bytes of a world save file holding these sections, in WorldSerializer's layout.</summary>
+        internal static byte[] WorldFile(params (string id, byte[] payload)[] sections)
+        {
+            using var memory = new MemoryStream();
+            using var writer = new BinaryWriter(memory);
+            writer.Write(System.Text.Encoding.ASCII.GetBytes("WSD"));
+            writer.Write(sections.Length);
+            foreach (var (id, payload) in sections)
+            {
+                writer.Write(id.Length);
+                writer.Write(System.Text.Encoding.UTF8.GetBytes(id));
+                writer.Write(payload.Length);
+                writer.Write(payload);
+            }
+            return memory.ToArray();
+        }
+
         public virtual void Dispose()
         {
             EngineLoop.Reset();

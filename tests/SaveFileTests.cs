@@ -47,27 +47,11 @@ namespace LORRIVEX.Tests
 
         private string PathOf(string map) => Path.Combine(dataPath, map + ".world");
 
-        private static byte[] File(params (string id, byte[] payload)[] sections)
-        {
-            using var memory = new MemoryStream();
-            using var writer = new BinaryWriter(memory);
-            writer.Write(Encoding.ASCII.GetBytes("WSD"));
-            writer.Write(sections.Length);
-            foreach (var (id, payload) in sections)
-            {
-                writer.Write(id.Length);
-                writer.Write(Encoding.UTF8.GetBytes(id));
-                writer.Write(payload.Length);
-                writer.Write(payload);
-            }
-            return memory.ToArray();
-        }
-
         [Fact]
         public void SavedSectionsComeBackAndTheOwnerIsPausedMeanwhile()
         {
             Assert.True(Run(done => _serializer.Save("slot", done)));
-            Assert.Equal(File(("test.section", new byte[] { 1, 2, 3 })), System.IO.File.ReadAllBytes(PathOf("slot")));
+            Assert.Equal(WorldFile(("test.section", new byte[] { 1, 2, 3 })), System.IO.File.ReadAllBytes(PathOf("slot")));
             Assert.True(_owner.enabled);
 
             Assert.True(Run(done => _serializer.Load("slot", done)));
@@ -78,10 +62,10 @@ namespace LORRIVEX.Tests
         [Fact]
         public void DamagedFilesAreRefusedWithoutLoadingAnything()
         {
-            byte[] good = File(("test.section", new byte[] { 9 }));
+            byte[] good = WorldFile(("test.section", new byte[] { 9 }));
             byte[] badMagic = (byte[])good.Clone();
             badMagic[0] = (byte)'X';
-            byte[] duplicate = File(("test.section", new byte[] { 9 }), ("test.section", new byte[] { 8 }));
+            byte[] duplicate = WorldFile(("test.section", new byte[] { 9 }), ("test.section", new byte[] { 8 }));
             byte[] trailing = new byte[good.Length + 1];
             good.CopyTo(trailing, 0);
             byte[] badLength = (byte[])good.Clone();

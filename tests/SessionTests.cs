@@ -61,18 +61,7 @@ namespace LORRIVEX.Tests
         }
 
         public static void WriteSections(string path, List<(string id, byte[] payload)> sections)
-        {
-            using var writer = new BinaryWriter(File.Create(path));
-            writer.Write(Encoding.ASCII.GetBytes("WSD"));
-            writer.Write(sections.Count);
-            foreach (var (id, payload) in sections)
-            {
-                writer.Write(id.Length);
-                writer.Write(Encoding.UTF8.GetBytes(id));
-                writer.Write(payload.Length);
-                writer.Write(payload);
-            }
-        }
+            => File.WriteAllBytes(path, EngineTest.WorldFile(sections.ToArray()));
     }
 
     public class SessionTests : EngineTest
