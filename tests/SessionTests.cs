@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Text;
 using LORRIVEX.Example;
 using TMPro;
@@ -130,6 +131,7 @@ namespace LORRIVEX.Tests
 
             World.heightfield.SetRawHeight(5, 5, (byte)(height + 3));
             World.dayManager.SetDaytimeTarget(false);
+            typeof(DayManager).GetField("day", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(World.dayManager, 4);
             World.buildPartManager.RemoveBuildPart(0, new Vector3Int(3, 1, 3), BuildPart.Rotation.R_0);
             World.buildPartManager.CreateBuildPart(1, new Vector3Int(6, 1, 6), BuildPart.Rotation.R_0);
             log.SetPosition(new Vector3(20f, 1.5f, 20f));
@@ -143,6 +145,7 @@ namespace LORRIVEX.Tests
             QuickSaveOrLoad(Key.F9);
             Assert.Equal(height, World.heightfield.GetRawHeight(5, 5));
             Assert.InRange(World.dayManager.CurrentTimeOfDay, hour - 0.01f, hour + 0.01f);
+            Assert.Equal(0, World.dayManager.Day);
             Assert.Same(Scene.BuildParts[0], PartAt(3.5f, 3.5f));
             Assert.Null(PartAt(6.5f, 6.5f));
             Assert.Equal(1, World.rigidTransformManager.Count);

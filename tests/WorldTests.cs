@@ -233,6 +233,9 @@ namespace LORRIVEX.Tests
             var added = new Vector3Int[newChunks];
             ((ComputeBuffer)trees.GetValue(Field<int>(World.heightfieldMeshes, "kGenerate"), Constants.newChunksID)).GetData(added);
             Assert.Contains(added, c => c.x == 0 && c.y == 0);
+            Frames(60);
+            foreach (object kind in Field<System.Collections.IList>(World.heightfieldMeshes, "instances"))
+                Assert.Empty(Field<List<Vector3Int>>(kind, "pendingAdds")); // every tree kind takes its chunks
 
             Assert.Equal(0.1f, Shader.GetGlobalValue(Constants.globalWindStrength1ID));
             Assert.Same(Scene.Camera, DepthOcclusionRenderFeature.CurrentCamera);

@@ -86,6 +86,7 @@ public class DayManager : MonoBehaviour, IWorldSerializationParticipant
             writer.Write(startTimeOfDay);
             writer.Write(endTimeOfDay);
             writer.Write(isMoving);
+            writer.Write(day);
         }
 
         yield break;
@@ -105,6 +106,7 @@ public class DayManager : MonoBehaviour, IWorldSerializationParticipant
             float savedStartTime = reader.ReadSingle();
             float savedEndTime = reader.ReadSingle();
             bool savedIsMoving = reader.ReadBoolean();
+            int savedDay = reader.ReadInt32();
 
             if (!Tools.IsFinite(savedTargetLength) || savedTargetLength <= 0f ||
                 !Mathf.Approximately(savedTargetLength, targetLength) ||
@@ -121,6 +123,7 @@ public class DayManager : MonoBehaviour, IWorldSerializationParticipant
             startTimeOfDay = savedStartTime;
             endTimeOfDay = savedEndTime;
             isMoving = savedIsMoving;
+            day = savedDay;
             ApplyCurrentTimeOfDay();
         }
 

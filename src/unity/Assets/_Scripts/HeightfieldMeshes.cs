@@ -1182,7 +1182,7 @@ public class HeightfieldMeshes : MonoBehaviour {
             }
 
             mi.cachedFinalCount = (int)req.GetData<uint>(0)[0];
-            mi.lodNeedsRefresh = true;
+            mi.lodNeedsRefresh = mi.cachedFinalCount > 0;
             mi.lodGeneration++;
             mi.compactInProgress = false;
         });

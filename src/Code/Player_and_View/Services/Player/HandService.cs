@@ -1414,7 +1414,7 @@ namespace LORRIVEX {
             _crosshairAnchorSuppressed = suppressed;
         }
 
-        public void SetToolCrosshair(CrosshairStyle style, float? rotationDegrees = 0f) {
+        public void SetToolCrosshair(CrosshairStyle style, float? rotationDegrees = null) {
             int styleIndex = (int)style;
             if (styleIndex < 0 || styleIndex >= _crosshairRotations.Length) {
                 return;
