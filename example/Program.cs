@@ -7,7 +7,6 @@ using Object = UnityEngine.Object;
 using TMPro;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
-using UnityEngine.UI;
 
 namespace LORRIVEX.Example
 {
@@ -67,8 +66,9 @@ namespace LORRIVEX.Example
         }
 
         /// <summary>
-        /// Clicks the active UI button labelled <paramref name="label"/> (the nearest button to an active text with that label): the
-        /// stand-ins lay out and draw no UI, so a button cannot be found under a pointer position.
+        /// Clicks the active UI button labelled <paramref name="label"/>: the first click handler (a button or an event trigger)
+        /// on an active text with that label or on its ancestors, as a click on the text bubbles up. The stand-ins lay out and
+        /// draw no UI, so a button cannot be found under a pointer position.
         /// </summary>
         static void Click(string label)
         {
@@ -77,14 +77,16 @@ namespace LORRIVEX.Example
                 if (!string.Equals(text.text, label, StringComparison.OrdinalIgnoreCase)) continue;
                 for (Transform t = text.transform; t != null; t = t.parent)
                 {
-                    Button button = t.GetComponentInChildren<Button>();
-                    if (button == null) continue;
-                    button.OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
+                    if (!(t.GetComponent<IPointerClickHandler>() is Behaviour handler) || !handler.isActiveAndEnabled) continue;
+                    ((IPointerClickHandler)handler).OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
                     return;
                 }
             }
             Debug.LogWarning("[Example] No active button labelled " + label);
         }
+
+        /// <summary>Types <paramref name="text"/> into the scene's text field (the recipe viewer's search), replacing what it held.</summary>
+        static void TypeText(string text) => Object.FindAnyObjectByType<TMP_InputField>().text = text;
 
         /// <summary>Logs what the input did: tool changes, picked parts, planned parts, terrain edits.</summary>
         static void LogEvents()
@@ -104,7 +106,7 @@ namespace LORRIVEX.Example
 
         static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
 
-        /// <summary>Applies one event: key down|up KEY, mouse down|up BUTTON, move X Y, look DX DY, scroll DY, click LABEL.</summary>
+        /// <summary>Applies one event: key down|up KEY, mouse down|up BUTTON, move X Y, look DX DY, scroll DY, click LABEL, type TEXT.</summary>
         static void Apply(string[] e)
         {
             switch (e[0])
@@ -115,6 +117,7 @@ namespace LORRIVEX.Example
                 case "look": Mouse.current.AddDelta(new Vector2(F(e[1]), F(e[2]))); break;
                 case "scroll": Mouse.current.AddScroll(new Vector2(0f, F(e[1]))); break;
                 case "click": Click(string.Join(" ", e[1..])); break;
+                case "type": TypeText(string.Join(" ", e[1..])); break;
                 default: throw new FormatException("Unknown input event: " + string.Join(" ", e));
             }
         }

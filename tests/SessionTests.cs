@@ -164,23 +164,21 @@ namespace LORRIVEX.Tests
             DayManager days = World.dayManager;
             Light sun = Scene.Get<Light>();
             SkyManager sky = Scene.Get<SkyManager>();
-            sky.frames = new[]
-            {
-                new SkyManager.SkyFrame { timeOfDay = 0, lightColor = Color.black },
-                new SkyManager.SkyFrame { timeOfDay = 12, lightColor = Color.white },
-            };
-            sky.RebuildOrderedFrames();
+            SkyManager.SkyFrame morning = sky.orderedFrames[0], evening = sky.orderedFrames[1];
+            Color SkyTint() => sky.skyMaterial.GetColor(Shader.PropertyToID("_SkyTint"));
+            Assert.Equal(morning.skyTint.b, SkyTint().b, 2);
             EngineLoop.FrameDelta = 60f; // a day transition takes ten minutes
             int day = days.Day;
 
             Frames(5);
             Assert.Equal(12f, days.CurrentTimeOfDay, 1);
             Assert.Equal(90f, sun.transform.eulerAngles.x, 0); // noon: overhead
-            Assert.Equal(1f, sun.color.r, 2);
+            Assert.Equal((morning.lightColor.g + evening.lightColor.g) / 2f, sun.color.g, 0.01f);
 
             Frames(5);
             Assert.Equal(18f, days.CurrentTimeOfDay, 3);
-            Assert.Equal(0.5f, sun.color.r, 2);
+            Assert.Equal(evening.skyTint.b, SkyTint().b, 3);
+            Assert.Equal(evening.lightColor.g, sun.color.g, 3);
             Assert.Equal(day, days.Day);
 
             days.SetDaytimeTarget(false); // the night, as the bed sets it

@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine's Object.Instantiate: copies an object (a GameObject with its children and
 // components, a component's whole object, a ScriptableObject or an asset) by copying the fields Unity would
-// serialize; references into the copied hierarchy are remapped to the copy.
+// serialize; references into the copied hierarchy are remapped to the copy. Events keep their listeners, and a
+// listener on an object of the copied hierarchy calls that object's copy.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -172,7 +173,11 @@ namespace UnityEngine
                     return copy;
                 }
                 case UnityEventBase e:
-                    return Activator.CreateInstance(e.GetType(), true);
+                {
+                    var copy = (UnityEventBase)Activator.CreateInstance(e.GetType(), true);
+                    e.CopyListenersTo(copy, d => d.Target is Object target && map.TryGetValue(target, out Object to) ? Delegate.CreateDelegate(d.GetType(), to, d.Method) : d);
+                    return copy;
+                }
             }
             Type t = v.GetType();
             if (t.IsPrimitive || t.IsEnum) return v;

@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine's static services and attributes (UnityEngine.Debug, Application, Screen, Cursor,
 // Gizmos, LayerMask, PlayerPrefs, the inspector/script attributes, UnityEngine.Events, SceneManagement,
-// Assertions and Serialization): logs go to the console, settings are kept, nothing is drawn.
+// Assertions and Serialization) and the editor's UnityEditor.Events.UnityEventTools: logs go to the console,
+// settings are kept, nothing is drawn.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -262,21 +263,35 @@ namespace UnityEngine.Events
     {
         public abstract void RemoveAllListeners();
         public abstract int GetPersistentEventCount();
+        internal abstract void AddVoidListener(UnityAction call);
+        internal abstract void CopyListenersTo(UnityEventBase copy, Func<Delegate, Delegate> retarget);
     }
 
-    /// <summary>A list of listeners invoked in the order they were added.</summary>
+    /// <summary>
+    /// A list of listeners invoked in the order they were added: the event's own delegates, and actions that take
+    /// none of its arguments (as the editor saves them).
+    /// </summary>
     public abstract class UnityEventList<TDelegate> : UnityEventBase where TDelegate : Delegate
     {
-        protected readonly List<TDelegate> m_listeners = new List<TDelegate>();
+        protected readonly List<Delegate> m_listeners = new List<Delegate>();
         public void AddListener(TDelegate call) { if (call != null) m_listeners.Add(call); }
         public void RemoveListener(TDelegate call) { int i = m_listeners.LastIndexOf(call); if (i >= 0) m_listeners.RemoveAt(i); }
         public override void RemoveAllListeners() => m_listeners.Clear();
         public override int GetPersistentEventCount() => 0;
+        internal override void AddVoidListener(UnityAction call) { if (call != null) m_listeners.Add(call); }
+        internal override void CopyListenersTo(UnityEventBase copy, Func<Delegate, Delegate> retarget)
+        {
+            foreach (Delegate d in m_listeners) ((UnityEventList<TDelegate>)copy).m_listeners.Add(retarget(d));
+        }
         protected void Each(Action<TDelegate> call)
         {
-            foreach (TDelegate d in m_listeners.ToArray())
+            foreach (Delegate d in m_listeners.ToArray())
             {
-                try { call(d); }
+                try
+                {
+                    if (d is TDelegate t) call(t);
+                    else ((UnityAction)d)();
+                }
                 catch (Exception e) { Debug.LogException(e); }
             }
         }
@@ -286,6 +301,18 @@ namespace UnityEngine.Events
     [Serializable] public class UnityEvent<T0> : UnityEventList<UnityAction<T0>> { public void Invoke(T0 a) => Each(d => d(a)); }
     [Serializable] public class UnityEvent<T0, T1> : UnityEventList<UnityAction<T0, T1>> { public void Invoke(T0 a, T1 b) => Each(d => d(a, b)); }
     [Serializable] public class UnityEvent<T0, T1, T2> : UnityEventList<UnityAction<T0, T1, T2>> { public void Invoke(T0 a, T1 b, T2 c) => Each(d => d(a, b, c)); }
+}
+
+namespace UnityEditor.Events
+{
+    using UnityEngine.Events;
+
+    /// <summary>The editor's listener tools, as a scene builder uses them to save listeners in a scene or prefab.</summary>
+    public static class UnityEventTools
+    {
+        /// <summary>Adds a listener that takes none of the event's arguments.</summary>
+        public static void AddVoidPersistentListener(UnityEventBase unityEvent, UnityAction call) => unityEvent.AddVoidListener(call);
+    }
 }
 
 namespace UnityEngine.SceneManagement

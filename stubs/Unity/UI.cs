@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine's UI (UnityEngine.UI, UnityEngine.EventSystems, Canvas, CanvasGroup, Sprite,
-// RectTransformUtility) and TextMeshPro (TMPro): components keep their state, buttons and event triggers call their
-// listeners, dirty graphics rebuild their vertices after each frame, and screen/rect maths is real; nothing is drawn.
+// RectTransformUtility), TextMeshPro (TMPro) and the VFX Graph's VisualEffect (UnityEngine.VFX): components keep
+// their state, buttons, input fields and event triggers call their listeners, dirty graphics rebuild their vertices
+// after each frame, and screen/rect maths is real; nothing is drawn and no effect is simulated.
 using System;
 using System.Collections.Generic;
 using UnityEngine.Events;
@@ -499,6 +500,29 @@ namespace TMPro
     }
 
     public class TextMeshProUGUI : TMP_Text { }
+
+    /// <summary>A text input field: setting its text raises onValueChanged (nothing is typed in place).</summary>
+    public class TMP_InputField : Selectable
+    {
+        public class OnChangeEvent : UnityEvent<string> { }
+
+        [SerializeField] private string m_Text = string.Empty;
+        [SerializeField] private OnChangeEvent m_OnValueChanged = new OnChangeEvent();
+
+        public OnChangeEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
+
+        public string text
+        {
+            get => m_Text;
+            set
+            {
+                value ??= string.Empty;
+                if (m_Text == value) return;
+                m_Text = value;
+                m_OnValueChanged.Invoke(m_Text);
+            }
+        }
+    }
 
     public class TextMeshPro : TMP_Text { }
 }
