@@ -77,8 +77,9 @@ namespace LORRIVEX.Example
                 if (!string.Equals(text.text, label, StringComparison.OrdinalIgnoreCase)) continue;
                 for (Transform t = text.transform; t != null; t = t.parent)
                 {
-                    if (!(t.GetComponent<IPointerClickHandler>() is Behaviour handler) || !handler.isActiveAndEnabled) continue;
-                    ((IPointerClickHandler)handler).OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
+                    IPointerClickHandler handler = t.GetComponent<IPointerClickHandler>();
+                    if (!(handler is Behaviour b && b.isActiveAndEnabled)) continue;
+                    handler.OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
                     return;
                 }
             }
