@@ -487,7 +487,7 @@ namespace LORRIVEX
 
         void TryCleanupSpeechBuffer()
         {
-            if (_cleanupReadbackInFlight || _speechEntries.Count < 2) return;
+            if (_cleanupReadbackInFlight || _processSpeechBufferDirty || _speechEntries.Count < 2) return;
 
             _cleanupTimer += Time.deltaTime;
             if (_cleanupTimer < CleanupInterval) return;
