@@ -19,10 +19,12 @@ namespace LORRIVEX
             {
             public readonly List<Renderer> renderers = new List<Renderer>();
             public Color color;
+            public int order;
             }
 
         private readonly Dictionary<List<Renderer>, Group> _groups = new Dictionary<List<Renderer>, Group>();
         private MaterialPropertyBlock _block;
+        private int _nextOrder;
 
         private void Awake()
             {
@@ -51,7 +53,7 @@ namespace LORRIVEX
                 return;
 
             Color c = color.Value;
-            var group = new Group { color = new Color(c.r * intensity, c.g * intensity, c.b * intensity, c.a) };
+            var group = new Group { color = new Color(c.r * intensity, c.g * intensity, c.b * intensity, c.a), order = _nextOrder++ };
             group.renderers.AddRange(renderers);
             _groups[renderers] = group;
             foreach (Renderer renderer in group.renderers)
@@ -64,10 +66,14 @@ namespace LORRIVEX
                 return;
 
             Color color = Color.clear;
+            int best = -1;
             foreach (Group group in _groups.Values)
                 {
-                if (group.renderers.Contains(renderer))
+                if (group.order > best && group.renderers.Contains(renderer))
+                    {
                     color = group.color;
+                    best = group.order;
+                    }
                 }
 
             renderer.GetPropertyBlock(_block);
