@@ -49,6 +49,9 @@ namespace LORRIVEX {
 		private uint nextProcessEpoch = 0;
 		private readonly SortedDictionary<uint, TriggeredAnimationEventGPU[]> pendingEventBatches =
 			new SortedDictionary<uint, TriggeredAnimationEventGPU[]>();
+		private readonly Dictionary<uint, int> pendingEventCounts = new Dictionary<uint, int>();
+		private readonly Dictionary<uint, TriggeredAnimationEventGPU[]> pendingEventData =
+			new Dictionary<uint, TriggeredAnimationEventGPU[]>();
 		private readonly Dictionary<string, Action<TriggeredAnimationEventGPU>> animationEventListenersByName =
 			new Dictionary<string, Action<TriggeredAnimationEventGPU>>(StringComparer.Ordinal);
 		private readonly Dictionary<ushort, Action<TriggeredAnimationEventGPU>> animationEventListenersById =
@@ -536,34 +539,51 @@ namespace LORRIVEX {
 					ComputeBuffer.CopyCount(triggeredAnimationEventsAppend, triggeredAnimationEventsCountBuffer, 0);
 					AsyncGPUReadback.Request(triggeredAnimationEventsCountBuffer,
 					                         req => OnTriggeredEventCountReadback(req, epoch));
+					AsyncGPUReadback.Request(triggeredAnimationEventsAppend,
+					                         req => OnTriggeredEventReadback(req, epoch));
 				}
 			}
 		}
 
 		private void OnTriggeredEventCountReadback(AsyncGPUReadbackRequest request, uint epoch) {
 			if (request.hasError || triggeredAnimationEventsAppend == null || World.isShuttingDown) {
-				pendingEventBatches[epoch] = Array.Empty<TriggeredAnimationEventGPU>();
+				pendingEventCounts[epoch] = 0;
+				CompleteEventBatch(epoch);
 				return;
 			}
 			int count = (int)request.GetData<uint>(0)[0];
-			if (count <= 0) {
+			pendingEventCounts[epoch] = count;
+			CompleteEventBatch(epoch);
+		}
+
+		private void CompleteEventBatch(uint epoch) {
+			if (!pendingEventCounts.TryGetValue(epoch, out int count) ||
+			    !pendingEventData.TryGetValue(epoch, out TriggeredAnimationEventGPU[] data)) {
+				return;
+			}
+			pendingEventCounts.Remove(epoch);
+			pendingEventData.Remove(epoch);
+			int n = Mathf.Min(count, data.Length);
+			if (n <= 0) {
 				pendingEventBatches[epoch] = Array.Empty<TriggeredAnimationEventGPU>();
 				return;
 			}
-
-			int byteSize = count * Marshal.SizeOf<TriggeredAnimationEventGPU>();
-			AsyncGPUReadback.Request(triggeredAnimationEventsAppend, byteSize, 0,
-			                         req => OnTriggeredEventReadback(req, epoch));
+			if (n < data.Length) {
+				Array.Resize(ref data, n);
+			}
+			pendingEventBatches[epoch] = data;
 		}
 
 		private void OnTriggeredEventReadback(AsyncGPUReadbackRequest request, uint epoch) {
 			if (request.hasError || World.isShuttingDown) {
-				pendingEventBatches[epoch] = Array.Empty<TriggeredAnimationEventGPU>();
+				pendingEventData[epoch] = Array.Empty<TriggeredAnimationEventGPU>();
+				CompleteEventBatch(epoch);
 				return;
 			}
 
 			var data = request.GetData<TriggeredAnimationEventGPU>();
-			pendingEventBatches[epoch] = data.ToArray();
+			pendingEventData[epoch] = data.ToArray();
+			CompleteEventBatch(epoch);
 		}
 
 		private void DrainEventQueue() {
