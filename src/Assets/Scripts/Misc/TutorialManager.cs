@@ -467,7 +467,7 @@ namespace LORRIVEX
         {
             markedBuildPlanCount++;
             hasMarkedBuildPlan = true;
-            secondBuildPlanReady = true;
+            secondBuildPlanReady = manualConstructionCompleted;
             CompleteRequestedTutorial(TutorialEnum.BLUEPRINT_MARK);
             if (!firstBuildPlanPlaced)
             {
@@ -492,7 +492,7 @@ namespace LORRIVEX
         {
             markedBuildPlanCount = Mathf.Max(0, markedBuildPlanCount - 1);
             hasMarkedBuildPlan = markedBuildPlanCount > 0;
-            secondBuildPlanReady = markedBuildPlanCount > 0;
+            secondBuildPlanReady = manualConstructionCompleted && markedBuildPlanCount > 0;
             if (IsCurrentTool(Tool.ToolEnum.BLUEPRINT) && !manualConstructionCompleted)
             {
                 CompleteTutorial(TutorialEnum.BLUEPRINT_DELETE);
@@ -598,6 +598,7 @@ namespace LORRIVEX
             }
 
             ActivateTutorial(TutorialEnum.MALLET_PICKUP);
+            ActivateTutorial(TutorialEnum.MALLET_SCROLL);
             if (!IsCurrentTool(Tool.ToolEnum.MALLET))
             {
                 return;
@@ -1075,7 +1076,7 @@ namespace LORRIVEX
                 firstBuildPlanPlaced = loadedFirstBuildPlanPlaced;
                 treeChopped = loadedTreeChopped;
                 manualConstructionCompleted = loadedManualConstruction;
-                secondBuildPlanReady = hasMarkedBuildPlan;
+                secondBuildPlanReady = hasMarkedBuildPlan && manualConstructionCompleted;
                 completedTutorials.Clear();
                 foreach (TutorialEnum tutorialId in loadedCompleted)
                 {
