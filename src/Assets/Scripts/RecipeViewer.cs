@@ -184,7 +184,7 @@ namespace family
                 foreach (ItemState inputState in recipe.outputs)
                 {
                     Item inputItem = itemManager.GetItemByName(inputState.itemName);
-                    if (inputItem != null && !outputItems.Contains(inputItem))
+                    if (inputItem != null && inputItem != node.item && !outputItems.Contains(inputItem))
                     {
                         outputItems.Add(inputItem);
                     }
@@ -196,7 +196,7 @@ namespace family
                 foreach (ItemState outputState in recipe.inputs)
                 {
                     Item outputItem = itemManager.GetItemByName(outputState.itemName);
-                    if (outputItem != null && !outputItems.Contains(outputItem))
+                    if (outputItem != null && outputItem != node.item && !outputItems.Contains(outputItem))
                     {
                         outputItems.Add(outputItem);
                     }
