@@ -235,7 +235,7 @@ namespace LORRIVEX
             }
 
             UpdateEntry(ref _hungerEntry, hungerThumbnail, _hungryTotal);
-            UpdateEntry(ref _sleepingEntry, sleepingThumbnail, _sleepingPlayerHandles.Count);
+            UpdateEntry(ref _sleepingEntry, sleepingThumbnail, sleepingCount);
         }
 
         void UpdateEntry(ref LORRIVEXStateDisplayEntry entry, Sprite thumbnail, int current)
