@@ -489,6 +489,7 @@ namespace LORRIVEX
             _asyncVelocityEstimate = Vector3.zero;
             _cameraSmoothDampVelocity = Vector3.zero;
             _hasCameraSmoothedPos = false;
+            UpdateGlobalPossessedIndex();
         }
 
         // ---------------- per-frame ----------------
