@@ -234,6 +234,9 @@ namespace LORRIVEX {
                 RestoreAfterDrop(carriedRigids[i], false);
             }
             SetHandHandle(Handle.Null);
+            if (handSlot != null && handSlot.activeRigid != null) {
+                SetHandRigid(null);
+            }
             if (carrySlots != null) {
                 for (int i = 0; i < carrySlots.Length; i++) {
                     ClearSlot(carrySlots[i]);
