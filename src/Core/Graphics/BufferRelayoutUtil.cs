@@ -171,7 +171,7 @@ namespace LORRIVEX
 
             // Fire after the compute work dispatched up to now — in particular the relayout
             // passes that read the buffer being released — completes.
-            GraphicsFence fence = Graphics.CreateGraphicsFence(GraphicsFenceType.AsyncQueueSynchronisation, SynchronisationStageFlags.ComputeProcessing);
+            GraphicsFence fence = Graphics.CreateGraphicsFence(GraphicsFenceType.CPUSynchronisation, SynchronisationStageFlags.ComputeProcessing);
             _pendingGpuActions.Add((fence, action));
         }
 
