@@ -55,7 +55,7 @@ namespace LORRIVEX
         /// Fade alpha 1 → 0. Safe to call repeatedly – every queued completion is invoked.
         public void FadeIn(Action onComplete)
         {
-            if (onComplete != null)
+            if (onComplete != null || state == FadeState.FadingOut)
                 fadeInCompletions.Add(onComplete);
 
             if (state == FadeState.FadingIn)
