@@ -221,6 +221,19 @@ namespace LORRIVEX.Tests
             LookAt(new Vector3(0.5f, 1.5f, 3.5f));
             Press(Key.E);
             Assert.Equal(2, built.Count);
+
+            // A ghost that needs nothing is built at once; the command goes on for the ghost beside it.
+            Assert.True(Ghosts.CreateGhostBuildPart(0, new Vector3Int(1, 1, 3), BuildPart.Rotation.R_0));
+            Assert.True(Ghosts.CreateGhostBuildPart(1, new Vector3Int(0, 1, 4), BuildPart.Rotation.R_0));
+            LookAt(new Vector3(0.5f, 1.5f, 4.5f));
+            Press(Key.E);
+            Assert.Equal(3, built.Count);
+            SpawnLog(new Vector3(2f, 1.5f, 2f));
+            SpawnLog(new Vector3(-2f, 1.5f, 2f));
+            EngineLoop.FrameDelta = 0.5f;
+            Frames(25); // the command looks for materials again
+            Deliver();
+            Assert.Equal(4, built.Count);
         }
     }
 }

@@ -86,6 +86,14 @@ namespace LORRIVEX
                 }
             }
 
+            for (int i = _plans.Count - 1; i >= 0; i--)
+            {
+                if (_plans[i].remaining.Count == 0)
+                {
+                    Build(_plans[i]);
+                }
+            }
+
             AssignJobs();
             CommandAudio.Play(_commandAudio);
             return true;
@@ -168,10 +176,6 @@ namespace LORRIVEX
             }
 
             _plans.Add(plan);
-            if (plan.remaining.Count == 0)
-            {
-                Build(plan);
-            }
         }
 
         private GhostPlan FindPlan(GhostBuildPartManager.GhostBuildPart ghost)
