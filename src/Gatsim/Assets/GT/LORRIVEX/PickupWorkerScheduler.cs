@@ -342,7 +342,8 @@ namespace LORRIVEX
                 PickupWorker worker = workers[i];
                 if (worker == null ||
                     worker.stopping ||
-                    worker.rigid != rigid)
+                    (worker.rigid != rigid &&
+                     worker.primaryRigid != rigid))
                 {
                     continue;
                 }
