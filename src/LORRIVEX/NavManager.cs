@@ -812,26 +812,28 @@ namespace LORRIVEX {
             int s = (int)side;
             byte bit = (byte)(1 << s);
 
-            byte packed;
-            uint packedCell = Cell.Pack(cell);
-            bool existed = cellInfos.TryGetValue(packedCell, out packed);
-            byte oldPacked = existed ? packed : (byte)0;
-            if (!existed) packed = 0;
+            lock (navStateLock) {
+                byte packed;
+                uint packedCell = Cell.Pack(cell);
+                bool existed = cellInfos.TryGetValue(packedCell, out packed);
+                byte oldPacked = existed ? packed : (byte)0;
+                if (!existed) packed = 0;
 
-            if (prevent) packed |= (byte)bit;
-            else packed = (byte)(packed & ~bit);
+                if (prevent) packed |= (byte)bit;
+                else packed = (byte)(packed & ~bit);
 
-            // Write back only if we have a value to save
-            if (packed != 0) cellInfos[packedCell] = packed;
-            else if (existed) cellInfos.Remove(packedCell);
+                // Write back only if we have a value to save
+                if (packed != 0) cellInfos[packedCell] = packed;
+                else if (existed) cellInfos.Remove(packedCell);
 
-            // Track nav prevent heights per chunk when a cell gains or loses all its prevents
-            if (oldPacked == 0 && packed != 0) AddNavPreventHeight(cell);
-            else if (oldPacked != 0 && packed == 0) RemoveNavPreventHeight(cell);
-            
-            MarkCellInChunkForConnectionUpdate(cell);
-            pendingRecalculateCells.Add(packedCell);
-            pendingRecalculateToken++;
+                // Track nav prevent heights per chunk when a cell gains or loses all its prevents
+                if (oldPacked == 0 && packed != 0) AddNavPreventHeight(cell);
+                else if (oldPacked != 0 && packed == 0) RemoveNavPreventHeight(cell);
+
+                MarkCellInChunkForConnectionUpdate(cell);
+                pendingRecalculateCells.Add(packedCell);
+                pendingRecalculateToken++;
+            }
         }
 
         private void AddNavPreventHeight(Vector3Int cell) {
@@ -879,7 +881,9 @@ namespace LORRIVEX {
 
         private void MarkCellInChunkForConnectionUpdate(Vector3Int cell) {
             uint chunkCoordPacked = Cell.Pack(Cell.GetChunkCoord(cell));
-            chunkCoordsNeedingConnectionUpdate.Add(chunkCoordPacked);
+            lock (navStateLock) {
+                chunkCoordsNeedingConnectionUpdate.Add(chunkCoordPacked);
+            }
         }
 
         private void OnHeightfieldPointModified(int2 worldXZ, byte height) {
@@ -1004,10 +1008,12 @@ namespace LORRIVEX {
 
         // Translate from cell/cell flood groups to a higher level chunk group topology.
         private void UpdateChunkFloodGroups() {
-            foreach (uint coord in chunkCoordsNeedingConnectionUpdate) {
-                ResolveChunkFloodGroups(coord);
+            lock (navStateLock) {
+                foreach (uint coord in chunkCoordsNeedingConnectionUpdate) {
+                    ResolveChunkFloodGroups(coord);
+                }
+                chunkCoordsNeedingConnectionUpdate.Clear();
             }
-            chunkCoordsNeedingConnectionUpdate.Clear();
         }
 
         // Lazy resolution:
