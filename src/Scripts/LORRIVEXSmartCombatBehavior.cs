@@ -96,6 +96,8 @@ namespace LORRIVEX
 
         private FloodPathRequest CreateFlowFieldRequest(EnemyTargetInfo info, Vector3 targetPosition)
         {
+            if (info?.flowFieldRequest != null && info.flowFieldRequest.isDisposed)
+                info.flowFieldRequest = null;
             if (info == null || info.flowFieldRequest != null || World.navManager == null)
                 return info?.flowFieldRequest;
 
