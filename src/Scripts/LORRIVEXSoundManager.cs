@@ -108,10 +108,16 @@ namespace LORRIVEX
 
         private void ReturnAudioSource(AudioSource source)
         {
-            if (source == null) return;
+            if (source == null)
+            {
+                activeLORRIVEXSingleSources.Remove(source);
+                _totalSourceCount--;
+                return;
+            }
             activeLORRIVEXSingleSources.Remove(source);
             source.Stop();
             source.clip = null;
+            source.transform.SetParent(transform);
             source.gameObject.SetActive(false);
             _availableSources.Enqueue(source);
         }
@@ -156,7 +162,7 @@ namespace LORRIVEX
             source.Play();
             if (isLORRIVEXSingle)
                 activeLORRIVEXSingleSources.Add(source);
-            StartCoroutine(ReturnAudioSourceAfterDelay(source, clip.length));
+            StartCoroutine(ReturnAudioSourceAfterDelay(source, Mathf.Max(clip.length, clip.length / source.pitch)));
             return true;
         }
 
