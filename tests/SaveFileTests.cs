@@ -98,6 +98,10 @@ namespace LORRIVEX.Tests
             _serializer.Save("slot", ok => second = ok);
             Assert.False(second);
             Assert.False(Run(done => _serializer.Save("bad/name", done)));
+
+            UntilDone(() => !_serializer.IsBusy);
+            Assert.False(Run(done => _serializer.Save(" ", done))); // refused before its first frame
+            Assert.True(Run(done => _serializer.Save("slot", done)));
         }
     }
 }

@@ -99,6 +99,7 @@ namespace LORRIVEX
 
         IEnumerator RunOperation(IEnumerator routine, Action<bool> onComplete)
         {
+            yield return null;
             bool success = false;
             Exception failure = null;
             while (true)
