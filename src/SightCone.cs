@@ -26,7 +26,7 @@ namespace LORRIVEX
         
         public void RebuildSamplePoints()
         {
-            if (!World.isShuttingDown)
+            if (Application.isPlaying)
             {
                 Debug.LogError("RebuildSamplePoints should only be called in the editor, not at runtime.");
                 return;
