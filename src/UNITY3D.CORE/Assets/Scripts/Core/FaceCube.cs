@@ -56,6 +56,7 @@ namespace LORRIVEX
             
             sideYMin = Mathf.Max(sideYMin, 0);
             sideYMax = Mathf.Min(sideYMax, Cell.maxY);
+            var stopped = false;
 
             Action<int, Side> xLoop = (fixedX, side) =>
             {
@@ -68,13 +69,15 @@ namespace LORRIVEX
                 {
                     for (var z = zFullMin; z <= zFullMax; z++)
                     {
-                        if (!onCell(new Vector3Int(fixedX, y, z), side)) return;
+                        if (!onCell(new Vector3Int(fixedX, y, z), side)) { stopped = true; return; }
                     }
                 }
             };
 
             xLoop(maxBounds.x, Side.RIGHT);
+            if (stopped) return;
             xLoop(minBounds.x, Side.LEFT);
+            if (stopped) return;
 
             Action<int, Side> zLoop = (fixedZ, side) =>
             {
@@ -89,12 +92,13 @@ namespace LORRIVEX
                 {
                     for (var x = xStart; x <= xEnd; x++)
                     {
-                        if (!onCell(new Vector3Int(x, y, fixedZ), side)) return;
+                        if (!onCell(new Vector3Int(x, y, fixedZ), side)) { stopped = true; return; }
                     }
                 }
             };
 
             zLoop(maxBounds.z, Side.FRONT);
+            if (stopped) return;
             zLoop(minBounds.z, Side.BACK);
         }
         
