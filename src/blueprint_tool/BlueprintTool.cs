@@ -564,6 +564,7 @@ namespace LORRIVEX
                 pendingRotation == rotation &&
                 pendingPlaceableCell == clampedHit)
             {
+                lastPlaceableTooFar = Vector3.Distance(camera.transform.position, lastSpawnMatrix.GetPosition()) > ReachDistance;
                 return;
             }
 
