@@ -167,6 +167,7 @@ public class BlockManager : MonoBehaviour
         nonAabbGo.isStatic = true;
         nonAabbGo.layer = blockLayer;
         nonAabbBlocksParent = nonAabbGo.transform;
+        lastGenerateBoxColliders = generateBoxColliders;
         clearKernel = collisionComputeShader.FindKernel("ClearGrid");
         insertKernel = collisionComputeShader.FindKernel("InsertGrid");
         applyKernel = collisionComputeShader.FindKernel("ApplyBlockCollisions");
