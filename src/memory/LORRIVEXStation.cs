@@ -168,7 +168,8 @@ namespace LORRIVEX
             instanceSlotMap.Clear();
             occupiedSlots.Clear();
             instanceTargets.Clear();
-            jumpTransitions.Clear();
+            foreach (int slotIndex in new List<int>(jumpTransitions.Keys))
+                ResetJumpTransition(slotIndex);
         }
 
         public bool RestoreAssignment(Handle handle, int slotIndex)
@@ -205,7 +206,7 @@ namespace LORRIVEX
             instanceSlotMap.Remove(handle);
             occupiedSlots.Remove(slotIndex);
             instanceTargets.Remove(handle);
-            jumpTransitions.Remove(slotIndex);
+            ResetJumpTransition(slotIndex);
 
             if (World.lorrivex != null)
                 World.lorrivex.SetInstanceFlag(handle, InstanceFlags.Collision, true);
@@ -324,13 +325,25 @@ namespace LORRIVEX
             instanceSlotMap.Remove(handle);
             occupiedSlots.Remove(slotIndex);
             instanceTargets.Remove(handle);
-            jumpTransitions.Remove(slotIndex);
+            ResetJumpTransition(slotIndex);
 
             NotifyAssignmentRemoved(handle);
 
             if (instanceTargets.Count == 0)
                 World.lorrivexStationManager?.UnregisterStation(this);
             World.lorrivexStationManager?.OnInstanceHandlesChanged();
+        }
+
+        private void ResetJumpTransition(int slotIndex)
+        {
+            if (!jumpTransitions.TryGetValue(slotIndex, out var transition))
+                return;
+
+            var slot = slots[slotIndex];
+            slot.position = Quaternion.Inverse(rotation) * (transition.worldEnd - position);
+            slot.rotation = (Quaternion.Inverse(rotation) * transition.worldEndRotation).eulerAngles;
+            slots[slotIndex] = slot;
+            jumpTransitions.Remove(slotIndex);
         }
 
         void StartJumpTransition(Handle handle, int slotIndex)
