@@ -74,7 +74,8 @@ namespace LORRIVEX
 				World.lorrivexAnimationManager.AddEventListener("consume", OnConsumeEvent);
 			}
 
-			RefreshCachedRanges();
+			if (World.lorrivex != null)
+				RefreshCachedRanges();
 		}
 
 		void OnDisable()
