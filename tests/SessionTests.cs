@@ -102,6 +102,12 @@ namespace LORRIVEX.Tests
             Assert.Equal(players[0], Scene.Player.PossessedHandle);
             Frames(1);
             Assert.Equal(3, SessionPlay.Count(Scene.ChildTemplate));
+
+            // Two kinds created in one frame, the later kinds empty: each keeps its own slot.
+            int wolf = World.lorrivex.GetTemplateIndex(Scene.WolfTemplate), log = World.lorrivex.GetTemplateIndex(Scene.LogTemplate);
+            Handle[] created = World.lorrivex.CreateInstances(new[] { Matrix4x4.identity, Matrix4x4.identity }, new[] { wolf, log }, null);
+            Frames(1);
+            Assert.NotEqual(World.lorrivex.ResolveHandle(created[0]), World.lorrivex.ResolveHandle(created[1]));
         }
 
         [Fact]

@@ -307,6 +307,8 @@ namespace LORRIVEX
 
                     runtimeMaterial.enableInstancing = true;
                     runtimeMaterial.EnableKeyword("_LORRIVEX_INSTANCING");
+                    if (instanceMatricesBuffer != null)
+                        runtimeMaterial.SetBuffer(Constants.lorrivexInstanceMatricesID, instanceMatricesBuffer);
                     if (meshSettings != null && meshSettings.highQualityAnimations)
                     {
                         runtimeMaterial.EnableKeyword("_LORRIVEX_ANIMATION_TRANSITION");
@@ -1324,7 +1326,7 @@ namespace LORRIVEX
                 {
                     for (int k = t + 1; k < templates.Count; k++)
                     {
-                        if (templates[k].count > 0) { templateRangeChanged = true; break; }
+                        if (templates[k].count > 0 || insertGroups.ContainsKey(k)) { templateRangeChanged = true; break; }
                     }
                     if (templateRangeChanged) break;
                 }
