@@ -90,6 +90,8 @@ public class HeightfieldMeshes : MonoBehaviour {
     private int kCompact    = -1;
     private int kAppendLOD  = -1;
     private int kAppendShadowLOD = -1;
+    // Whether the current LOD prepass bound an occlusion depth texture.
+    private bool lodPrepassDepthOcclusionBound;
 
     // MeshInstance internal state
     private class MeshInstance
@@ -422,6 +424,7 @@ public class HeightfieldMeshes : MonoBehaviour {
         mi.lodGeneration++;
         mi.compactGeneration++;
         mi.shadowGeneration++;
+        mi.shadowMatricesStable = mi.FinalStable;
 
         int grid       = EffectiveGridSize(mi.def);
         int newTile    = grid * grid;
@@ -1259,6 +1262,7 @@ public class HeightfieldMeshes : MonoBehaviour {
         bool enableDepthOcclusion = depthTarget.IsValid()
             && def.lods != null
             && Array.Exists(def.lods, l => l != null && l.enableDepthOcclusion);
+        lodPrepassDepthOcclusionBound = enableDepthOcclusion;
 
         cmd.SetBufferCounterValue(mi.IndicesBack, 0); // Reset append pointer
         cmd.SetComputeBufferParam(lodPrepassComputeShader, kAppendLOD, "_Matrices", sourceMatrices);
@@ -1333,7 +1337,7 @@ public class HeightfieldMeshes : MonoBehaviour {
         float lodMin = 0f;
         for (int i = 0; i < lods.Length; i++) {
             float lodMax = lods[i] != null ? lods[i].maxDistance * lods[i].maxDistance : lodMin;
-            bool depthOccl = lods[i] != null && lods[i].enableDepthOcclusion;
+            bool depthOccl = lodPrepassDepthOcclusionBound && lods[i] != null && lods[i].enableDepthOcclusion;
             DispatchLODBand(mi, cmd, lodMin, lodMax, tileCount, i, depthOccl, mi.def.occlusionHeightOffset);
             lodMin = lodMax; // running total into the next band
         }
