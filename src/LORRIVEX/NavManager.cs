@@ -175,10 +175,10 @@ namespace LORRIVEX {
             // one needs its own disk-cell. If initial targets are provided the formula
             // uses that count (rounds up to a disk that can hold them all); otherwise
             // it's a conservative 1.
-            int minCount = goalRadius ??
+            int endRadius = goalRadius ??
                 GetMinGoalRadius(initialTargets != null ? initialTargets.Count : 1);
 
-            FloodPathRequest req = new FloodPathRequest(this, flowFieldIndex, minCount, maxEndDropDownHeight, onFlowFieldReady);
+            FloodPathRequest req = new FloodPathRequest(this, flowFieldIndex, endRadius, maxEndDropDownHeight, onFlowFieldReady);
 
             floodPathRequests.Add(req);
             ClearFlowFieldSlotOnGPU(flowFieldIndex);
@@ -480,16 +480,16 @@ namespace LORRIVEX {
             uint group,
             int dstSideIdx,
             Vector3Int chunkCorner) {
-            int sumChunkX = 0, sumChunkY = 0, local = 0;
+            int sumChunkX = 0, sumChunkY = 0, count = 0;
             for (int i = startIdx; i < matchCount; i++) {
                 if (matches[i].group != group) continue;
                 int f = (int)matches[i].faceIdx;
                 sumChunkX += f & 7;
                 sumChunkY += (f >> 3) & 7;
-                local++;
+                count++;
             }
-            float avgChunkX = (float)sumChunkX / local;
-            float avgChunkY = (float)sumChunkY / local;
+            float avgChunkX = (float)sumChunkX / count;
+            float avgChunkY = (float)sumChunkY / count;
 
             int bestFaceIdx = (int)matches[startIdx].faceIdx;
             float bestDist = float.PositiveInfinity;

@@ -110,15 +110,15 @@ public class LookAtLogic : MonoBehaviour
         }
 
         // Left eye offset perspective (mirrored X coordinate)
-        Vector3 rightEyeCenter = new Vector3(-localEyeCenter.x, localEyeCenter.y, localEyeCenter.z);
-        Vector3 rightEyeToTargetOffset = rightEyeCenter - localTargetPos;
-        Vector3 rightEyeToTargetNormalized = rightEyeToTargetOffset.normalized;
+        Vector3 leftEyeCenter = new Vector3(-localEyeCenter.x, localEyeCenter.y, localEyeCenter.z);
+        Vector3 leftEyeToTargetOffset = leftEyeCenter - localTargetPos;
+        Vector3 leftEyeToTargetNormalized = leftEyeToTargetOffset.normalized;
 
-        Vector2 rightFinalPupilOffset = new Vector2(rightEyeToTargetNormalized.x, rightEyeToTargetNormalized.y) * lookOffsetMultiplier;
+        Vector2 leftFinalPupilOffset = new Vector2(leftEyeToTargetNormalized.x, leftEyeToTargetNormalized.y) * lookOffsetMultiplier;
 
         if (_leftEyeMaterialInstance != null)
         {
-            _leftEyeMaterialInstance.SetVector(Constants.lookOffsetID, rightFinalPupilOffset);
+            _leftEyeMaterialInstance.SetVector(Constants.lookOffsetID, leftFinalPupilOffset);
         }
     }
 

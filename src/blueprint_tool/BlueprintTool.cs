@@ -485,7 +485,7 @@ namespace LORRIVEX
                 return;
             }
 
-            bool targetsGhostBuildPart = World.buildPartManager != null &&
+            bool targetsPlacedBuildPart = World.buildPartManager != null &&
                                          World.buildPartManager.TryGetBuildPart(
                                              hitInfo,
                                              out _,
@@ -495,7 +495,7 @@ namespace LORRIVEX
             if (hitInfo.interactivityData != null ||
                 (hitInfo.cpuCollisionType.HasValue &&
                  hitInfo.cpuCollisionType.Value != CPUCollisionType.GHOST_BUILD_PART &&
-                 !targetsGhostBuildPart))
+                 !targetsPlacedBuildPart))
             {
                 _isHoveringNonGhostObject = true;
                 ClearResolvedPlacement();
@@ -542,9 +542,9 @@ namespace LORRIVEX
             if (currentBuildPart.oddCellOccupation)
             {
                 var center = currentBuildPart.GetCombinedMeshBounds().center;
-                var printPos = buildPartRotation * center;
-                spawnPoint.x -= Mathf.Sign(printPos.x) * 0.5f;
-                spawnPoint.z -= Mathf.Sign(printPos.z) * 0.5f;
+                var rotatedCenter = buildPartRotation * center;
+                spawnPoint.x -= Mathf.Sign(rotatedCenter.x) * 0.5f;
+                spawnPoint.z -= Mathf.Sign(rotatedCenter.z) * 0.5f;
             }
 
             clampedHit = new Vector3Int(

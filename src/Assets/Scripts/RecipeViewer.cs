@@ -520,9 +520,9 @@ namespace family
             List<Item> connectedItems = new List<Item>();
             HashSet<Item> seen = new HashSet<Item>();
 
-            foreach (Recipe output in item.recipeInputs)
+            foreach (Recipe recipe in item.recipeInputs)
             {
-                foreach (ItemState input in output.outputs)
+                foreach (ItemState input in recipe.outputs)
                 {
                     Item inputItem = itemManager.GetItemByName(input.itemName);
                     if (inputItem != null && inputItem != item && seen.Add(inputItem))
@@ -532,9 +532,9 @@ namespace family
                 }
             }
 
-            foreach (Recipe input in item.recipeOutputs)
+            foreach (Recipe recipe in item.recipeOutputs)
             {
-                foreach (ItemState output in input.inputs)
+                foreach (ItemState output in recipe.inputs)
                 {
                     Item outputItem = itemManager.GetItemByName(output.itemName);
                     if (outputItem != null && outputItem != item && seen.Add(outputItem))

@@ -69,10 +69,10 @@ namespace LORRIVEX
                 targetPosInt,
                 goalRadius,
                 3,
-                _ =>
+                flowField =>
                 {
                     if (!_activeCommands.Contains(cmd)) return;
-                    if (_ == null) QueueFail(cmd, FailReason.PathfindingFailed);
+                    if (flowField == null) QueueFail(cmd, FailReason.PathfindingFailed);
                 });
 
             if (cmd.floodPathRequest == null)

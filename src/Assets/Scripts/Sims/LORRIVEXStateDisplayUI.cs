@@ -164,11 +164,11 @@ namespace LORRIVEX
                 return;
             }
 
-            bool istateStationManager = World.lorrivexStationManager != null
+            bool isAssignedToSleepingStation = World.lorrivexStationManager != null
                 ? World.lorrivexStationManager.IsHandleAssignedToSleepingStation(handle)
                 : false;
 
-            if (!istateStationManager)
+            if (!isAssignedToSleepingStation)
             {
                 RemoveSleepingHandle(handle);
                 RefreshDisplay();

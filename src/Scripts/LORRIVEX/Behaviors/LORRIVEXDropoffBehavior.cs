@@ -81,14 +81,14 @@ namespace LORRIVEX
 
         protected override void TickCommand(Command cmd)
         {
-            DropoffCommand pickupCommand = (DropoffCommand)cmd;
-            if (pickupCommand.pickupCommand == null || !_pickupBehavior.IsCommandActive(pickupCommand.pickupCommand))
+            DropoffCommand dropoff = (DropoffCommand)cmd;
+            if (dropoff.pickupCommand == null || !_pickupBehavior.IsCommandActive(dropoff.pickupCommand))
             {
                 QueueFail(cmd, LORRIVEXGoToAndAct.FailReason.Interrupted);
                 return;
             }
 
-            UpdatePathEnd(cmd, pickupCommand.dropoffPosition);
+            UpdatePathEnd(cmd, dropoff.dropoffPosition);
 
             base.TickCommand(cmd);
         }
@@ -102,12 +102,12 @@ namespace LORRIVEX
         {
             base.OnCommandCleanup(cmd);
 
-            DropoffCommand pickupCommand = (DropoffCommand)cmd;
-            if (!pickupCommand.keepPickupOnCleanup &&
-                pickupCommand.pickupCommand != null &&
-                _pickupBehavior.IsCommandActive(pickupCommand.pickupCommand))
+            DropoffCommand dropoff = (DropoffCommand)cmd;
+            if (!dropoff.keepPickupOnCleanup &&
+                dropoff.pickupCommand != null &&
+                _pickupBehavior.IsCommandActive(dropoff.pickupCommand))
             {
-                _pickupBehavior.StopPickup(pickupCommand.pickupCommand);
+                _pickupBehavior.StopPickup(dropoff.pickupCommand);
             }
         }
     }

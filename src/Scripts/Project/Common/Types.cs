@@ -30,5 +30,5 @@ namespace LORRIVEX
         void OnPoolInit(Action returnToPool);
     }
 
-    public delegate bool Int3Callback(int3 callback);
+    public delegate bool Int3Callback(int3 cellCoord);
 }

@@ -10,7 +10,7 @@ namespace LORRIVEX
 		[SerializeField] Template[] templatesItShouldEatIfHungry;
 		[SerializeField] AudioGroup eatAudioGroup;
 		[SerializeField] int alertMotionSetFilter;
-		LORRIVEXTemplateRanges _cachedWolfTemplateEntry;
+		LORRIVEXTemplateRanges _cachedWolfTemplateRanges;
 		LORRIVEXTemplateRanges _cachedTemplatesToAttackIfHungry;
 		LORRIVEXTemplateRanges _cachedTemplatesToEatIfHungry;
 		LORRIVEXTemplateEntry _cachedWolfTemplateAlertEntry;
@@ -27,14 +27,14 @@ namespace LORRIVEX
 		{
 			get
 			{
-				if (_cachedWolfTemplateEntry.entries == null)
+				if (_cachedWolfTemplateRanges.entries == null)
 				{
 					if (World.lorrivex == null)
 						return default;
 					return World.lorrivex.GetTemplateRanges(wolfTemplate);
 				}
 
-				return _cachedWolfTemplateEntry;
+				return _cachedWolfTemplateRanges;
 			}
 		}
 
@@ -56,7 +56,7 @@ namespace LORRIVEX
 		{
 			if (World.lorrivex == null || !World.lorrivex.IsHandleValid(handle))
 				return false;
-			return _cachedWolfTemplateEntry.IsWithinRange(World.lorrivex.ResolveHandle(handle));
+			return _cachedWolfTemplateRanges.IsWithinRange(World.lorrivex.ResolveHandle(handle));
 		}
 
 
@@ -143,10 +143,10 @@ namespace LORRIVEX
 
 		void RefreshCachedRanges()
 		{
-			_cachedWolfTemplateEntry = World.lorrivex.GetTemplateRanges(wolfTemplate);
+			_cachedWolfTemplateRanges = World.lorrivex.GetTemplateRanges(wolfTemplate);
 			_cachedTemplatesToAttackIfHungry = World.lorrivex.GetTemplateRanges(templatesItShouldAttackIfHungry);
 			_cachedTemplatesToEatIfHungry = World.lorrivex.GetTemplateRanges(templatesItShouldEatIfHungry);
-			_cachedWolfTemplateAlertEntry = _cachedWolfTemplateEntry.entries != null && _cachedWolfTemplateEntry.entries.Length > 0 ? _cachedWolfTemplateEntry.entries[0] : null;
+			_cachedWolfTemplateAlertEntry = _cachedWolfTemplateRanges.entries != null && _cachedWolfTemplateRanges.entries.Length > 0 ? _cachedWolfTemplateRanges.entries[0] : null;
 		}
 
 		void OnLORRIVEXSightChange(LORRIVEXSightBehavior.SightChangeBatch batch)
@@ -168,7 +168,7 @@ namespace LORRIVEX
 			if (World.lorrivex == null)
 				return;
 			var selfPhysical = World.lorrivex.ResolveHandle(selfHandle);
-			if (!_cachedWolfTemplateEntry.IsWithinRange(selfPhysical))
+			if (!_cachedWolfTemplateRanges.IsWithinRange(selfPhysical))
 				return;
 			var targetPhysical = World.lorrivex.ResolveHandle(targetHandle);
 			if (targetPhysical == 65535)

@@ -1290,9 +1290,9 @@ namespace LORRIVEX
                     if (handle.isNull) continue;
             
                     // Only count if handle is still valid (not deleted)
-                    var stableIdx = _handleToPhysical[handle.stableIndex];
-                    if (stableIdx == Handle.INVALID_INDEX) continue;
-                    if (stableIdx != p) continue; // stale alias
+                    var physicalIdx = _handleToPhysical[handle.stableIndex];
+                    if (physicalIdx == Handle.INVALID_INDEX) continue;
+                    if (physicalIdx != p) continue; // stale alias
                     survivingByTemplate[t]++;
                     totalSurviving++;
                 }
@@ -1458,8 +1458,8 @@ namespace LORRIVEX
                         var h = p < oldPhysicalToHandle.Length ? oldPhysicalToHandle[p] : Handle.Null;
                         if (!h.isNull)
                         {
-                            var stableIdx = _handleToPhysical[h.stableIndex];
-                            if (stableIdx != Handle.INVALID_INDEX && stableIdx == p)
+                            var physicalIdx = _handleToPhysical[h.stableIndex];
+                            if (physicalIdx != Handle.INVALID_INDEX && physicalIdx == p)
                             {
                                 int newIdx = newStart + write;
                                 _indexOffsetsScratch[p] = newIdx;

@@ -1331,14 +1331,14 @@ public class HeightfieldMeshes : MonoBehaviour {
     /// Uses running-total semantics from the shader side; the readback callback
     /// converts inclusive ends to per-LOD counts.
     /// </summary>
-    private void DispatchAllLODBands(MeshInstance mi, UnsafeCommandBuffer cmd, int tileCount) {
+    private void DispatchAllLODBands(MeshInstance mi, UnsafeCommandBuffer cmd, int threadGroups) {
         InstanceLOD[] lods = mi.def.lods;
         if (lods == null || lods.Length == 0) return;
         float lodMin = 0f;
         for (int i = 0; i < lods.Length; i++) {
             float lodMax = lods[i] != null ? lods[i].maxDistance * lods[i].maxDistance : lodMin;
             bool depthOccl = lodPrepassDepthOcclusionBound && lods[i] != null && lods[i].enableDepthOcclusion;
-            DispatchLODBand(mi, cmd, lodMin, lodMax, tileCount, i, depthOccl, mi.def.occlusionHeightOffset);
+            DispatchLODBand(mi, cmd, lodMin, lodMax, threadGroups, i, depthOccl, mi.def.occlusionHeightOffset);
             lodMin = lodMax; // running total into the next band
         }
     }
@@ -1386,10 +1386,10 @@ public class HeightfieldMeshes : MonoBehaviour {
         // (FinalBack); the regular branch reads FinalStable.
         ComputeBuffer sourceMatrices = refreshCompactedMatrices ? mi.FinalBack : mi.FinalStable;
         if (!BeginLODPrepass(mi, sourceMatrices, count, cmd, camera, depthTarget, pixelWidth, pixelHeight, renderTargetProjectionFlipped,
-            out int tileCount)) return;
+            out int threadGroups)) return;
         int gen = mi.lodGeneration;
 
-        DispatchAllLODBands(mi, cmd, tileCount);
+        DispatchAllLODBands(mi, cmd, threadGroups);
 
         // LodCountBack holds the count value for each active LOD, but also captures
         // count for LODs that don't have meshes, fine as long as cachedLodCountsStable uses

@@ -203,10 +203,10 @@ namespace LORRIVEX
             isDisposed = true;
             _cts?.Cancel();
             if (_assignedAgents.Count == 0 || World.lorrivexUtilities == null) return;
-            var ptrArray = new Handle[_assignedAgents.Count];
-            _assignedAgents.CopyTo(ptrArray);
+            var agents = new Handle[_assignedAgents.Count];
+            _assignedAgents.CopyTo(agents);
             _assignedAgents.Clear();
-            World.lorrivexUtilities.SetInstancesFlowFieldIndexIfMatches(ptrArray, flowFieldId, 255, null);
+            World.lorrivexUtilities.SetInstancesFlowFieldIndexIfMatches(agents, flowFieldId, 255, null);
         }
 
         internal void NotifyFlowFieldReady(FlowField flowField) => _onFlowFieldReady?.Invoke(flowField);

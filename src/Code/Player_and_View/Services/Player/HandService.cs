@@ -608,10 +608,10 @@ namespace LORRIVEX {
                 return;
             }
 
-            Vector3 additionalStartOffset = _pendingGrabQuery.lineStart + Vector3.down * 0.01f; // shift down slightly to not hit self
+            Vector3 grabLineStart = _pendingGrabQuery.lineStart + Vector3.down * 0.01f; // shift down slightly to not hit self
             GrabCandidateData lorrivexCandidate = World.TryFindClosestLORRIVEXInstanceCandidate(
                 candidates,
-                additionalStartOffset,
+                grabLineStart,
                 _pendingGrabQuery.nearLineEnd,
                 minGrabRayDistance,
                 Handle.Null,

@@ -585,8 +585,8 @@ namespace LORRIVEX
                                     continue;
 
                                 // Skip sources without a valid template
-                                int sourcePhys = World.lorrivex.GetTemplateIndexFromHandle(sourceHandle);
-                                if (sourcePhys < 0) continue;
+                                int sourceTemplateIndex = World.lorrivex.GetTemplateIndexFromHandle(sourceHandle);
+                                if (sourceTemplateIndex < 0) continue;
 
                                 AnimationEnum animEnum = evt.targetFaction <= Faction.ITEM
                                     ? AnimationEnum.EAT

@@ -102,13 +102,13 @@ namespace LORRIVEX
             zLoop(minBounds.z, Side.BACK);
         }
         
-        public static void LoopChunkFace(Vector3Int chunkCoordPacked, Side side, CubeFaceCell onCell)
+        public static void LoopChunkFace(Vector3Int chunkCoord, Side side, CubeFaceCell onCell)
         {
             if (onCell == null) return;
 
-            var minX = chunkCoordPacked.x * Cell.chunkSize;
-            var minY = chunkCoordPacked.y * Cell.chunkSize;
-            var minZ = chunkCoordPacked.z * Cell.chunkSize;
+            var minX = chunkCoord.x * Cell.chunkSize;
+            var minY = chunkCoord.y * Cell.chunkSize;
+            var minZ = chunkCoord.z * Cell.chunkSize;
 
             var maxX = minX + Cell.chunkSize - 1;
             var maxY = minY + Cell.chunkSize - 1;
