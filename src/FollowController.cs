@@ -227,7 +227,7 @@ namespace LORRIVEX
                 if (group != null)
                 {
                     bool hasPendingCarry = _pickup.IsFollowingPickupGroup(snapshot[i].transferSource);
-                    ScreenIcon icon = hasPendingCarry ? ScreenIcon.CARRYING : (ScreenIcon)(-1);
+                    ScreenIcon icon = hasPendingCarry ? ScreenIcon.CARRYING : ScreenIcon.NONE;
                     group.SetScreenIcon(icon);
                     if (hasPendingCarry && snapshot[i].transferSource != null && group.AgentCount > 0)
                         group.TransferAllAgentsTo(snapshot[i].transferSource);

@@ -344,11 +344,11 @@ namespace LORRIVEX {
             Vector3Int targetCell = chunkCorner + new Vector3Int(c, 0, c); // Default to floor center.
 
             switch (side) {
-                case Side.FRONT: targetCell.z = chunkCorner.z + 8 - 1; break;
+                case Side.FRONT: targetCell.z = chunkCorner.z + Cell.chunkSize - 1; break;
                 case Side.BACK: targetCell.z = chunkCorner.z; break;
-                case Side.RIGHT: targetCell.x = chunkCorner.x + 8 - 1; break;
+                case Side.RIGHT: targetCell.x = chunkCorner.x + Cell.chunkSize - 1; break;
                 case Side.LEFT: targetCell.x = chunkCorner.x; break;
-                case Side.UP: targetCell.y = chunkCorner.y + 8 - 1; break;
+                case Side.UP: targetCell.y = chunkCorner.y + Cell.chunkSize - 1; break;
                 case Side.DOWN: targetCell.y = chunkCorner.y; break;
             }
             return Cell.Pack(targetCell);
@@ -377,13 +377,13 @@ namespace LORRIVEX {
 
             Vector3Int neighborChunkCorner = Cell.ToCellCoord(neighborChunkCoordUnpacked);
             if (World.heightfield != null) {
-                int neighborChunkBaseY = neighborChunkCorner.y + 8;
+                int neighborChunkBaseY = neighborChunkCorner.y + Cell.chunkSize;
                 if (World.heightfield.IsChunkUnderground(
                     neighborChunkBaseY,
                     neighborChunkCorner.x,
                     neighborChunkCorner.z,
-                    neighborChunkCorner.x + 8 - 1,
-                    neighborChunkCorner.z + 8 - 1)) {
+                    neighborChunkCorner.x + Cell.chunkSize - 1,
+                    neighborChunkCorner.z + Cell.chunkSize - 1)) {
                     return emptyTransitionList;
                 }
             }
@@ -819,7 +819,7 @@ namespace LORRIVEX {
                 byte oldPacked = existed ? packed : (byte)0;
                 if (!existed) packed = 0;
 
-                if (prevent) packed |= (byte)bit;
+                if (prevent) packed |= bit;
                 else packed = (byte)(packed & ~bit);
 
                 // Write back only if we have a value to save
@@ -1070,7 +1070,7 @@ namespace LORRIVEX {
                 if (World.heightfield != null) {
                     Heightfield.ChunkHeightRange heightRange = World.heightfield.GetChunkHeightRange(
                         chunkCorner.x, chunkCorner.z,
-                        chunkCorner.x + 8 - 1, chunkCorner.z + 8 - 1);
+                        chunkCorner.x + Cell.chunkSize - 1, chunkCorner.z + Cell.chunkSize - 1);
                     chunkMaxTerrain = heightRange.maxHeight;
                     chunkMinTerrain = heightRange.minHeight;
                     chunkMaxFootprint = chunkMaxTerrain;

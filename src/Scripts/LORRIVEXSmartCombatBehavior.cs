@@ -200,7 +200,7 @@ namespace LORRIVEX
                 var positions = req.GetData<Vector3>();
                 for (int i = 0; i < n; i++)
                 {
-                    if (physIndices[i] == 0xFFFFu) continue;
+                    if (physIndices[i] == Handle.INVALID_INDEX) continue;
                     if (!_enemyTargets.TryGetValue(targetHandles[i], out var info)) continue;
                     if (info != targetInfos[i]) continue;
 

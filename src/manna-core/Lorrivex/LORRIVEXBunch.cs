@@ -444,7 +444,7 @@ namespace LORRIVEX
 
                     var idxA = World.lorrivex.ResolveHandle(pair.handleA);
                     var idxB = World.lorrivex.ResolveHandle(pair.handleB);
-                    if (idxA == 65535 || idxB == 65535)
+                    if (idxA == Handle.INVALID_INDEX || idxB == Handle.INVALID_INDEX)
                     {
                         continue;
                     }
@@ -453,7 +453,7 @@ namespace LORRIVEX
                     if (pair.hasWinding)
                     {
                         var resolvedC = World.lorrivex.ResolveHandle(pair.windingHandle);
-                        if (resolvedC == 65535)
+                        if (resolvedC == Handle.INVALID_INDEX)
                         {
                             continue;
                         }

@@ -28,11 +28,11 @@ namespace LORRIVEX {
 				}
 			}
 			public byte sourceFlowFieldIndex => (byte)(sourceInfo & 0xFFu);
-			public Faction sourceFaction => (Faction)(byte)((sourceInfo >> 16) & 0x7u);
-			public byte sourceFactionRaw => (byte)((sourceInfo >> 16) & 0x7u);
-			public byte sourceHunger => (byte)((sourceInfo >> 19) & 0xF);
-			public byte sourceHealth => (byte)((sourceInfo >> 23) & 0xF);
-			public byte sourceIconIndex => (byte)((sourceInfo >> 27) & 7);
+			public Faction sourceFaction => (Faction)(byte)((sourceInfo >> LORRIVEXInstanceInfo.FactionShift) & 0x7u);
+			public byte sourceFactionRaw => (byte)((sourceInfo >> LORRIVEXInstanceInfo.FactionShift) & 0x7u);
+			public byte sourceHunger => (byte)((sourceInfo >> LORRIVEXInstanceInfo.HungerShift) & 0xF);
+			public byte sourceHealth => (byte)((sourceInfo >> LORRIVEXInstanceInfo.HealthShift) & 0xF);
+			public byte sourceIconIndex => (byte)((sourceInfo >> LORRIVEXInstanceInfo.ScreenIconShift) & 7);
 		}
 
 		public sealed class SightChangeBatch {
@@ -413,8 +413,8 @@ namespace LORRIVEX {
 			// density changes do not remap which faction pair advances on any given frame.
 			cs.SetInt(Constants.sharedFactionSwitchStrideFrameID, (int)(Time.time / (sharedFactionDeltaStrideLength + 0.01f)));
 
-			cs.SetInt("_CellMinY", 0);
-			cs.SetInt("_CellMaxY", 255);
+			cs.SetInt("_CellMinY", Cell.minY);
+			cs.SetInt("_CellMaxY", Cell.maxY);
 
 			cs.SetFloat(Constants.sightConeSqRadiusID, sightCone != null ? sightCone.Radius * sightCone.Radius : 0.0f);
 			cs.SetFloat(Constants.sightConeCosHalfFovID, sightCone != null ? sightCone.CosHalfFov : -1.0f);

@@ -25,7 +25,7 @@ namespace LORRIVEX
         private const int vertexStride = 32;
 
         [SerializeField] private bool generateTextureAtlas = true;
-        [SerializeField, Range(1, 4096)] private int meshTextureResolution = 512;
+        [SerializeField, Range(1, maxMeshTextureResolution)] private int meshTextureResolution = 512;
         private const int atlasCopyThreadGroupSize = 8;
         private const int maxMeshTextureResolution = 4096;
         private const float uvRangeEpsilon = 0.001f;

@@ -365,10 +365,9 @@ namespace LORRIVEX
 
         private void UpdateGlobalPossessedIndex()
         {
-            int id = Constants.possessedIndexID;
             int index = IsPossessing && World.lorrivex ? World.lorrivex.ResolveHandle(_possessedHandle) : -1;
 
-            Shader.SetGlobalInt(id, index);
+            Shader.SetGlobalInt(Constants.possessedIndexID, index);
         }
 
         private void OnApplicationFocus(bool hasFocus)
@@ -463,7 +462,7 @@ namespace LORRIVEX
         {
             if (!IsPossessing || World.lorrivex == null) return;
 
-            World.lorrivex.SetInstanceInfo(_possessedHandle, new LORRIVEXInstanceInfo(255, 0, Vector3.zero, 0, 15, 0)); // zero the faction and velocity.
+            World.lorrivex.SetInstanceInfo(_possessedHandle, new LORRIVEXInstanceInfo(LORRIVEX.nullFlowFieldIndex, 0, Vector3.zero, 0, 15, 0)); // zero the faction and velocity.
             ClearPossessionState();
         }
 

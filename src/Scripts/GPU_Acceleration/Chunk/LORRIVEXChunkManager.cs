@@ -456,7 +456,7 @@ namespace LORRIVEX
                 return 0;
             }
 
-            return Mathf.Clamp(Mathf.FloorToInt(height), 0, 255);
+            return Mathf.Clamp(Mathf.FloorToInt(height), Cell.minY, Cell.maxY);
         }
 
         private void QueueCreatedInstances(int templateIndex, Vector2Int spawnChunk, int spawnInfoIndex, List<RestoreSeed> seeds)

@@ -15,7 +15,7 @@ namespace LORRIVEX
 
         protected override void OnSourcesAdded(Handle[] sources, Handle target, Vector3? lastKnownTargetPosHint)
         {
-            World.lorrivexUtilities?.SetInstancesFlowFieldIndex(sources, (byte)byte.MaxValue);
+            World.lorrivexUtilities?.SetInstancesFlowFieldIndex(sources, LORRIVEX.nullFlowFieldIndex);
         }
     }
 }

@@ -97,7 +97,7 @@ namespace LORRIVEX
 			if (combatBehavior == null || !combatBehavior.IsAttackEventValid(_event.SourceStableHandle, _event.LookTargetStableHandle))
 				return;
 
-			if (World.lorrivex.ResolveHandle(_event.LookTargetStableHandle) == 65535)
+			if (World.lorrivex.ResolveHandle(_event.LookTargetStableHandle) == Handle.INVALID_INDEX)
 				return;
 
 			World.lorrivex.DeleteInstance(_event.LookTargetStableHandle);
@@ -120,7 +120,7 @@ namespace LORRIVEX
 					if (result.effectiveDelta < 0)
 					{
 						var physical = World.lorrivex.ResolveHandle(_event.LookTargetStableHandle);
-						if (physical == 65535)
+						if (physical == Handle.INVALID_INDEX)
 							return;
 						if (result.currentValue == 0)
 						{
@@ -171,7 +171,7 @@ namespace LORRIVEX
 			if (!_cachedWolfTemplateRanges.IsWithinRange(selfPhysical))
 				return;
 			var targetPhysical = World.lorrivex.ResolveHandle(targetHandle);
-			if (targetPhysical == 65535)
+			if (targetPhysical == Handle.INVALID_INDEX)
 				return;
 
 			if (sightEvent.sourceHunger < LORRIVEXHungerBehavior.HungerReactMin)

@@ -894,16 +894,16 @@ public class HeightfieldMeshes : MonoBehaviour {
             MeshInstance inst = instances[i];
             if (inst.cachedFinalCount <= 0) continue;
             if (inst.cachedShadowLodCounts == null) continue;
-            if (!(inst.ShadowIndicesStable is ComputeBuffer)) continue;
-            if (!(inst.shadowMatricesStable is ComputeBuffer)) continue;
+            if (inst.ShadowIndicesStable == null) continue;
+            if (inst.shadowMatricesStable == null) continue;
             SubmitInstanceShadows(inst);
         }
     }
 
     private void SubmitInstanceShadows(MeshInstance mi) {
         if (mi.def.lods == null || mi.cachedShadowLodCounts == null
-            || !(mi.ShadowIndicesStable is ComputeBuffer)
-            || !(mi.shadowMatricesStable is ComputeBuffer)
+            || mi.ShadowIndicesStable == null
+            || mi.shadowMatricesStable == null
             || mi.runtimeMaterials == null) return;
 
         int tileOffset = 0;
@@ -1118,8 +1118,7 @@ public class HeightfieldMeshes : MonoBehaviour {
             generateComputeShader.SetBuffer(k, Constants.matricesTableID,   mi.matricesTable);
         }
 
-        RenderTexture props = World.heightfield?.EffectsTexture ?? null;
-        generateComputeShader.SetTexture(kGenerate, "_MeshVisibilityTex", props);
+        generateComputeShader.SetTexture(kGenerate, "_MeshVisibilityTex", World.heightfield?.EffectsTexture);
 
         generateComputeShader.SetInt  ("_NewChunkCount",  newChunkCount);
         generateComputeShader.SetInt  ("_GridSize",       EffectiveGridSize(def) / GetListenerDivisor(def));

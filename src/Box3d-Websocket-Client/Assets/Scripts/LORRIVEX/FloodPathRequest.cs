@@ -180,7 +180,7 @@ namespace LORRIVEX
             if (isDisposed || handles == null || handles.Length == 0) return;
             for (int i = 0; i < handles.Length; i++)
                 _assignedAgents.Remove(handles[i]);
-            World.lorrivexUtilities?.SetInstancesFlowFieldIndexIfMatches(handles, flowFieldId, 255, null);
+            World.lorrivexUtilities?.SetInstancesFlowFieldIndexIfMatches(handles, flowFieldId, LORRIVEX.nullFlowFieldIndex, null);
         }
 
         public void RefreshTargets()
@@ -206,7 +206,7 @@ namespace LORRIVEX
             var agents = new Handle[_assignedAgents.Count];
             _assignedAgents.CopyTo(agents);
             _assignedAgents.Clear();
-            World.lorrivexUtilities.SetInstancesFlowFieldIndexIfMatches(agents, flowFieldId, 255, null);
+            World.lorrivexUtilities.SetInstancesFlowFieldIndexIfMatches(agents, flowFieldId, LORRIVEX.nullFlowFieldIndex, null);
         }
 
         internal void NotifyFlowFieldReady(FlowField flowField) => _onFlowFieldReady?.Invoke(flowField);

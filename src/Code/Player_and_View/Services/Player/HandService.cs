@@ -25,8 +25,8 @@ namespace LORRIVEX {
 
             public ushort CandidateStableIndex => (ushort)(candidateData & 0xFFFF);
             public Faction CandidateFaction => (Faction)((candidateData >> 16) & 0x7);
-            public Handle CandidateHandle => CandidateStableIndex != 0xFFFF ? new Handle { stableIndex = CandidateStableIndex } : Handle.Null;
-            public bool IsValid => CandidateStableIndex != 0xFFFF;
+            public Handle CandidateHandle => CandidateStableIndex != Handle.INVALID_INDEX ? new Handle { stableIndex = CandidateStableIndex } : Handle.Null;
+            public bool IsValid => CandidateStableIndex != Handle.INVALID_INDEX;
             public Vector3 candidateHeadPos;
 
             public static GrabCandidateData Invalid => new GrabCandidateData {

@@ -54,7 +54,7 @@ namespace LORRIVEX
             var sideYMin = drawBottom ? minBounds.y + 1 : minBounds.y;
             var sideYMax = drawTop ? maxBounds.y - 1 : maxBounds.y;
             
-            sideYMin = Mathf.Max(sideYMin, 0);
+            sideYMin = Mathf.Max(sideYMin, Cell.minY);
             sideYMax = Mathf.Min(sideYMax, Cell.maxY);
             var stopped = false;
 

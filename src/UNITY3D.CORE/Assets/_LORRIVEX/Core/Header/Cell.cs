@@ -26,8 +26,8 @@ namespace LORRIVEX
         private const int ZShift = 20;
 
         public const int xRowOffset = 1;
-        public const int yRowOffset = 1 << 12;
-        public const int zRowOffset = 1 << 20;
+        public const int yRowOffset = 1 << YShift;
+        public const int zRowOffset = 1 << ZShift;
 
         public const int maxX = 2047;
         public const int minX = -2048;
