@@ -108,13 +108,12 @@ namespace LORRIVEX
 
         private void ReturnAudioSource(AudioSource source)
         {
+            activeLORRIVEXSingleSources.Remove(source);
             if (source == null)
             {
-                activeLORRIVEXSingleSources.Remove(source);
                 _totalSourceCount--;
                 return;
             }
-            activeLORRIVEXSingleSources.Remove(source);
             source.Stop();
             source.clip = null;
             source.transform.SetParent(transform);

@@ -254,10 +254,7 @@ namespace LORRIVEX
 
                 if (transition.elapsed >= jumpTransitionTime)
                 {
-                    newSlot.position = Quaternion.Inverse(rotation) * (transition.worldEnd - position);
-                    newSlot.rotation = (Quaternion.Inverse(rotation) * transition.worldEndRotation).eulerAngles;
-                    slots[slot] = newSlot;
-                    jumpTransitions.Remove(slot);
+                    ResetJumpTransition(slot);
                 }
                 else
                 {
