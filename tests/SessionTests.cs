@@ -129,6 +129,9 @@ namespace LORRIVEX.Tests
             Scene.Build();
             Frames(30);
             World.buildPartManager.CreateBuildPart(0, new Vector3Int(3, 1, 3), BuildPart.Rotation.R_0);
+            while (Scene.BuildParts.Count < 64) Scene.BuildParts.Add(Scene.BuildParts[0]);
+            Scene.BuildParts.Add(Scene.BuildParts[1]); // template 64 keeps its index in the save
+            World.buildPartManager.CreateBuildPart(64, new Vector3Int(3, 1, 6), BuildPart.Rotation.R_0);
             RigidTransform log = SessionPlay.SpawnLog(new Vector3(-3f, 1.5f, 4f));
             Frames(2);
             byte height = World.heightfield.GetRawHeight(5, 5);
@@ -153,6 +156,7 @@ namespace LORRIVEX.Tests
             Assert.InRange(World.dayManager.CurrentTimeOfDay, hour - 0.01f, hour + 0.01f);
             Assert.Equal(0, World.dayManager.Day);
             Assert.Same(Scene.BuildParts[0], PartAt(3.5f, 3.5f));
+            Assert.Same(Scene.BuildParts[64], PartAt(3.5f, 6.5f));
             Assert.Null(PartAt(6.5f, 6.5f));
             Assert.Equal(1, World.rigidTransformManager.Count);
             Assert.True(World.rigidTransformManager.TryGetManagedRigid(0, out RigidTransform loaded));

@@ -465,8 +465,8 @@ namespace LORRIVEX
 
         /// <summary>
         /// Serialises all placed build parts to a MemoryStream in .bpm format.
-        /// Format: BPM magic, then count (int32), followed by count × 7 bytes:
-        ///   template/rotation (byte): template index in the upper six bits,
+        /// Format: BPM magic, then count (int32), followed by count × 10 bytes:
+        ///   template/rotation (uint32): template index in the upper thirty bits,
         ///     rotation in the lower two bits.
         ///   posX (int16), posY (int16), posZ (int16)
         /// </summary>
@@ -485,7 +485,7 @@ namespace LORRIVEX
                 var runtimeInfo = m_runtime[i];
                 if (runtimeInfo == null) continue;
 
-                writer.Write((byte)(runtimeInfo.key.TemplateIndex << 2 | (int)runtimeInfo.key.Rotation));
+                writer.Write((uint)(runtimeInfo.key.TemplateIndex << 2 | (int)runtimeInfo.key.Rotation));
                 Vector3Int pos = runtimeInfo.key.Position;
                 writer.Write((short)pos.x);
                 writer.Write((short)pos.y);
@@ -531,9 +531,9 @@ namespace LORRIVEX
             int count  = reader.ReadInt32();
             long bytesAvailable = stream.Length - stream.Position;
 
-            // Each entry is exactly seven bytes, so the count can be checked
+            // Each entry is exactly ten bytes, so the count can be checked
             // before pre-allocating or parsing untrusted data.
-            if (count < 0 || count > bytesAvailable / 7)
+            if (count < 0 || count > bytesAvailable / 10)
             {
                 Debug.LogError("[BuildPartManager] Invalid .bpm part count.");
                 return false;
@@ -543,8 +543,8 @@ namespace LORRIVEX
 
             for (int i = 0; i < count; i++)
             {
-                byte packedTemplateRotation = reader.ReadByte();
-                int templateIdx = packedTemplateRotation >> 2;
+                uint packedTemplateRotation = reader.ReadUInt32();
+                int templateIdx = (int)(packedTemplateRotation >> 2);
                 var rot         = (BuildPart.Rotation)(packedTemplateRotation & 3);
                 short posX = reader.ReadInt16();
                 short posY = reader.ReadInt16();
