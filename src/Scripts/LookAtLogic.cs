@@ -40,6 +40,7 @@ public class LookAtLogic : MonoBehaviour
 
     private void Awake()
     {
+        defaultLocalHeadRotation = head ? head.localRotation : Quaternion.identity;
         if (eyeRenderer == null) return;
 
         // Instantiate materials separately so eyes don't look at each other
@@ -55,8 +56,6 @@ public class LookAtLogic : MonoBehaviour
             _leftEyeMaterialInstance = mats[leftEyeMaterialIndex];
             _leftEyeMaterialInstance.SetFloat(Constants.lookXSideID, 1f);
         }
-
-        defaultLocalHeadRotation = head ? head.localRotation : Quaternion.identity;
     }
 
     private void LateUpdate()
